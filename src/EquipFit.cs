@@ -30,6 +30,27 @@ namespace Calsato.Storehouse
             // A negative cell alone doesn't refuse; a reason must be given too.
             return probe < 0 && why != null;
         }
+
+        // The turn at which the item fits the place at this scale, or null where none does; note
+        // hears why. size is the item's size at the place's turn, and turn an extra turn after
+        // that one. As in FitTurn, the turns come in Turns order: a fixed turn tries only the
+        // first, others the quarter yaw too. The item may overshoot by slack.
+        public static Quaternion? Decide(StoreModel.EquipPlace p, string item, Vector3? size, bool fixedTurn,
+            float slack, float scale, Quaternion turn, Action<string> note)
+        {
+            if (size is not Vector3 d) { note(item + ": no size"); return null; }
+            // The size is known at the place's turn only, so every other turn re-boxes it.
+            var back = Quaternion.Inverse(p.Rot);
+            float least = float.PositiveInfinity;
+            foreach (var q in StoreModel.Turns(turn * p.Rot, false).Take(fixedTurn ? 1 : 2))
+            {
+                float over = StoreModel.Excess(p, StoreModel.Turned(q * back, d) * scale, StoreModel.Turned(back, d) * scale, q);
+                if (over <= slack) return q;
+                least = Mathf.Min(least, over);
+            }
+            note($"{item}: {least:F3} m too big at {scale:F2} of its size");
+            return null;
+        }
     }
 
     // The direction a drawn item's projectile head points, cached by prefab name.

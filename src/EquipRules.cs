@@ -53,6 +53,11 @@ internal static class EquipRules
     };
 
     /// <summary>
+    /// The item's class: the index of the menu group in Groups that holds its type; -1 for none.
+    /// </summary>
+    public static int SlotClass(ItemDrop.ItemData item) => Groups.Values.ToList().FindIndex(g => g.Contains(Type(item)));
+
+    /// <summary>
     /// Without a drop prefab the shared name is searched, and a null name never matches.
     /// </summary>
     public static bool IsSaddle(ItemDrop.ItemData item) => (item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name ?? "")

@@ -79,7 +79,7 @@ internal static class Holders {
 			int b = v.Count;
 			v.AddRange(new[] { c - across - up, c + across - up, c + across + up, c - across + up });
 			for (int k = 0; k < 4; k++) n.Add(f);
-			t.AddRange(new[] { b, b + 2, b + 1, b, b + 3, b + 2 });
+			t.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
 		}
 		Mesh m = new Mesh { name = name };
 		m.SetVertices(v);

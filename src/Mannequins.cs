@@ -341,7 +341,7 @@ namespace Calsato.Storehouse
         // figure columns. Null for non-armory containers and a store without figures.
         public static string Counts(Container c)
         {
-            if (ModelOf(c, out var model) is not { Forms: { } } || c.GetInventory() is not { } inv) return null;
+            if (ModelOf(c, out _) is not { Forms: { } } model || c.GetInventory() is not { } inv) return null;
             int fig = Figures(model, inv.GetWidth());
             if (fig <= 0) return null;
             var gear = Gear(inv);
@@ -355,7 +355,7 @@ namespace Calsato.Storehouse
         // What the columns and rows stand for.
         public static string Legend(Container c)
         {
-            if (ModelOf(c, out var model) is not { Forms: { } } || c.GetInventory() is not { } inv) return null;
+            if (ModelOf(c, out _) is not { Forms: { } } model || c.GetInventory() is not { } inv) return null;
             int fig = Figures(model, inv.GetWidth());
             if (fig <= 0) return null;
             // Only the first fig forms count. Example: fig 4 with 2 front forms gives "Columns 1-2

@@ -13,7 +13,7 @@ internal static class ObjMesh
     /// <summary>flipX mirrors the shape along X (positions, normals and winding).
     /// When objectEnds is given, the triangle index count at the end of each "o" object is appended to it,
     /// and the object's name to objectNames.</summary>
-    public static Mesh Load(string path, bool flipX, List<int> objectEnds = null, List<string> objectNames = null)
+    public static Mesh Load(string path, bool flipX = true, List<int> objectEnds = null, List<string> objectNames = null)
     {
         if (!File.Exists(path)) return null;
         try

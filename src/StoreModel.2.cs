@@ -401,7 +401,7 @@ namespace Calsato.Storehouse
                 // that into a failed load.
                 return new Form
                 {
-                    Pos = lc(mr["position"]), Yaw = yaw, Front = front, Pose = Math.Max(0, pose - 1) % 3,
+                    Pos = ToVector(mr["position"]), Yaw = yaw, Front = front, Pose = Math.Max(0, pose - 1) % 3,
                     // the arm names: the hand objects and the arm parts among the form objects.
                     ArmNames = (mr.TryGetValue("hand_objects", out var ho) && ho is List<object> ha ? ha.OfType<string>() : Enumerable.Empty<string>())
                         .Concat(mr.TryGetValue("form_objects", out var fo) && fo is List<object> fa ? fa.OfType<string>().Where(x => armPart.IsMatch(x)) : Enumerable.Empty<string>())
@@ -425,8 +425,8 @@ namespace Calsato.Storehouse
                     };
                     spares.Add(new Spare {
                         Slot = slot,
-                        Pos = lc(v["position"]),
-                        Rot = v.TryGetValue("rotation", out var rq) ? Quaternion.Euler(lc(rq)) : Quaternion.identity,
+                        Pos = ToVector(v["position"]),
+                        Rot = v.TryGetValue("rotation", out var rq) ? Quaternion.Euler(ToVector(rq)) : Quaternion.identity,
                     });
                 }
             }

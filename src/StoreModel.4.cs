@@ -71,6 +71,7 @@ namespace Calsato.Storehouse
                     Bottom = V3(entry, "bottom_position_unity"),            // where the settled live block's bottom face ends up
                     OnBottom = copy != null && copy.TryGetValue("anchor", out var cab) && cab as string == "bottom_center",
                     Rot = place,
+                    Rotatable = true,
                     Example = (entry.TryGetValue("example_item", out var ei) ? ei : entry.TryGetValue("render_item", out var ri) ? ri : null) as string,
                     Layer = copy != null && copy.TryGetValue("layer", out var cl) ? (int)Convert.ToSingle(cl) : 0,
                     ExplicitLayer = copy != null && copy.ContainsKey("layer"),
@@ -278,7 +279,7 @@ namespace Calsato.Storehouse
         }
 
         /// <summary>Bottom and room of the stack's first member.</summary>
-        public (float, float) PileRoom(int pile)
+        public (float bottom, float inside) PileRoom(int pile)
         {
             var first = Equip[Stacks[pile][0]];
             // The bottom comes from the settled bottom first, then Pos.y for explicit or

@@ -225,6 +225,11 @@ internal sealed partial class StoreModel
         }
     }
 
+    /// <summary>The block's usable size: the placed box across, deep and high.</summary>
+    internal float Width => Box.size.x;
+    internal float Depth => Box.size.z;
+    internal float Height => Box.size.y;
+
     /// <summary>
     /// One inactive snappoint child per snap the model declares, replacing
     /// the previous set.

@@ -276,7 +276,8 @@ internal sealed partial class StoreModel {
             // members of a pile take its slots largest footprint first, then tallest
             for (int p = 0; p < piles.Count; p++) {
                 // The pile's first slot stands for the whole pile when measuring.
-                float area(int i) => Size(piles[p][0], i, turns[i]) is Vector3 s ? s.x * s.z : 0f;
+                var turned = turns;
+                float area(int i) => Size(piles[p][0], i, turned[i]) is Vector3 s ? s.x * s.z : 0f;
                 float height(int i) => Height(piles[p][0], i);
                 var from = members[p].OrderByDescending(area).ThenByDescending(height).ToList();
                 // Members are assigned to the pile's slots in the order those slots are listed.

@@ -121,6 +121,14 @@ internal sealed partial class StoreModel
 
         public bool ByExample;
         public Vector3? ExampleSize;
+        /// <summary>
+        /// Whether an item may take a quarter yaw here; a kit holds its item as it is.
+        /// </summary>
+        public bool Rotatable;
+        /// <summary>
+        /// A set turn and per-axis scale for items here, or null for the place's own turn.
+        /// </summary>
+        public (Quaternion rot, Vector3 scale)? Fit;
 
         public float? FixedCeiling;
 
