@@ -25,4 +25,18 @@ public class StartTests
         Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains($"49/49 pieces, 0 start-up failure(s)"));
         Assert.Contains(UnityEngine.GUI.LastTexts, t => t.Contains("49 pieces ready"));
     }
+
+    [Fact]
+    public void EveryKindIsBuiltWithItsModelAndTheTypedAndMannequinKindsGetTheirSections()
+    {
+        Boot.Start(world: false);
+
+        foreach (var kind in Kinds.All.Where(k => k != Kinds.Crib))
+            Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains($"{kind.Title}: piece built, frame "));
+        Assert.NotNull(Jotunn.Managers.PrefabManager.Instance.GetPrefab(Kinds.Crib.Prefab).GetComponent<CribFill>());
+        Assert.Contains(Kinds.All, TypedSlots.Is);
+        foreach (var kind in Kinds.All.Where(TypedSlots.Is)) Assert.NotNull(TypedSlots.Model(kind));
+        Assert.Contains(Kinds.All, Mannequins.Is);
+        foreach (var kind in Kinds.All.Where(Mannequins.Is)) Assert.NotEmpty(StoreModel.Get(kind.Slug, kind.Piece, kind.Title).Forms);
+    }
 }
