@@ -159,7 +159,7 @@ namespace Calsato.Storehouse
                 if (model?.LoadedFiles != null) files = model.LoadedFiles;
             }
             foreach (var file in files ?? Enumerable.Empty<string>())
-                text.Append('|').Append(file).Append('@').Append(File.Exists(file) ? File.GetLastWriteTimeUtc(file).Ticks : 0);
+                text.Append('|').Append(Path.GetRelativePath(Plugin.Dir, file)).Append('@').Append(File.Exists(file) ? File.GetLastWriteTimeUtc(file).Ticks : 0);
 
             return text.ToString();
         }

@@ -17,6 +17,8 @@ internal sealed class StoreContents : MonoBehaviour
     private static readonly List<StoreContents> live = new();
     /// <summary>The flags of the model's own parts (dividers, cords, pegs, vessels): cast, receive, blend probes.</summary>
     private static readonly Flags Plain = (ShadowCastingMode.On, true, LightProbeUsage.BlendProbes, ReflectionProbeUsage.BlendProbes);
+    /// <summary>See-through parts neither cast nor receive shadows, as on the frame.</summary>
+    private static readonly Flags Clear = (ShadowCastingMode.Off, false, LightProbeUsage.BlendProbes, ReflectionProbeUsage.BlendProbes);
 
     /// <summary>Stored kinds with no display place; 0 when every kind shows.</summary>
     public int UnrepresentedKindCount;
@@ -62,7 +64,7 @@ internal sealed class StoreContents : MonoBehaviour
         bool show = Settings.ShowContents.Value;
         int inRange = 0, inView = 0, copies = 0, draws = 0, instDraws = 0, instCopies = 0;
         long tris = 0;
-        foreach (StoreContents c in live.ToList())
+        foreach (StoreContents c in live)
         {
             float d = Vector3.Distance(c.transform.position, eye.position);
             if (d > reach || !c.Fresh()) continue;
@@ -364,7 +366,7 @@ internal sealed class StoreContents : MonoBehaviour
     private Look Build(List<(ItemVisual Look, Matrix4x4 At)> placed, Dictionary<Material, List<CombineInstance>> extra, bool distant)
     {
         var look = new Look();
-        var groups = extra.ToDictionary(kv => (kv.Key, Plain), kv => kv.Value.ToList());
+        var groups = extra.ToDictionary(kv => (kv.Key, Glass.SeeThrough(kv.Key) ? Clear : Plain), kv => kv.Value.ToList());
         foreach ((ItemVisual item, Matrix4x4 at) in placed)
             foreach (ItemVisual.Part part in (distant && item.Far != null ? item.Far : item).Parts)
                 for (int j = 0; j < part.Mesh.subMeshCount; j++)
