@@ -130,6 +130,10 @@ static class Program
             case "hover":
                 Say(Game.Hover() ?? "(nothing to hover)");
                 return true;
+            case "reload":
+                BepInEx.ScriptEngine.Install(Path.Combine(AppContext.BaseDirectory, "Storehouse.dll"));
+                BepInEx.ScriptEngine.Reload();
+                return true;
             case "frames":
                 Engine.Frames(w.Length > 1 && int.TryParse(w[1], out int n) ? n : 1);
                 return true;
