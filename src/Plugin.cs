@@ -243,6 +243,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void Tick()
     {
+        Skins.CheckHotkey();
         // Unscaled time, so the settings file is still watched while the game is paused.
         if (Time.unscaledTime >= nextConfigCheck)
         {

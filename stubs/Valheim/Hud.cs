@@ -25,7 +25,20 @@ public class MessageHud : MonoBehaviour
     public string m_lastCenter = "";
     public string m_lastTopLeft = "";
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        // The centre text on a screen canvas of its own, as the game's hud has it.
+        if (m_messageCenterText) return;
+        var canvas = new GameObject("MessageHud", typeof(RectTransform), typeof(Canvas));
+        canvas.transform.SetParent(transform, false);
+        canvas.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
+        var center = new GameObject("TopCenter", typeof(RectTransform));
+        center.transform.SetParent(canvas.transform, false);
+        m_messageCenterText = center.AddComponent<TextMeshProUGUI>();
+    }
+
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)

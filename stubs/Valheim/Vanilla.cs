@@ -239,6 +239,7 @@ public static class Vanilla
         if (e.TryGetProperty("smelter", out _)) go.AddComponent<Smelter>();
         if (e.TryGetProperty("cooking", out _)) go.AddComponent<CookingStation>();
         if (e.TryGetProperty("fermenter", out _)) go.AddComponent<Fermenter>();
+        if (e.TryGetProperty("vagon", out _)) go.AddComponent<Vagon>();
         Pieces.Add(go);
     }
 
