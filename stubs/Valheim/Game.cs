@@ -36,6 +36,7 @@ public static class Game
     {
         Engine.Reset();
         ZDOMan.Clear();
+        Terminal.m_cheat = false;
         World.Clear(); zdoOf.Clear(); nextId = 1; playerInventory = null; InWorld = false;
         Dir = Path.GetFullPath(gameDir);
         Server = server;

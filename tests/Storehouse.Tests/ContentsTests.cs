@@ -151,7 +151,7 @@ public class ContentsTests
     // Armory Rail: the first figure of six at x -1.875 (0.75 apart), the helmet of its full set over its head.
     [InlineData("armoryrail", "HelmetBronze CapeDeerHide ArmorBronzeChest ArmorBronzeLegs Club ShieldWood", "HelmetBronze", -1.875f, 1.65f, 0.75f, 1.1f, "storehouse_garment_ArmorBronzeChest_ChestTex")]
     // Trophy Hall: unit 1 (0, 0.59) with its copy 0.48 below; a trophy hangs centred there as on a stand.
-    [InlineData("trophyhall13x5", "TrophyBoar TrophyDeer", "TrophyDeer", 0f, 0.11f, 0.1f, 0.1f, null)]
+    [InlineData("trophyhall13x5", "TrophyBoar TrophyDeer", "TrophyDeer", 0f, 0.59f, 0.1f, 0.1f, null)]
     // Pantry: bay 1's vessel place (0.5, 0.25, box 0.4 x 0.3), the vessel drawn in the frame's material.
     [InlineData("pantry", "BarleyFlour BreadDough", "BarleyFlour", 0.5f, 0.25f, 0.4f, 0.3f, "storehouse_pantry")]
     public void EachFamilyDrawsItsCopiesAtThePlacesItsDocGives(string slug, string items, string item, float x, float y, float w, float h, string beside)
