@@ -21,7 +21,7 @@ public class ContentsTests
         return go;
     }
 
-    // storehouse_fill on the looked-at store (a cheat: devcommands stays on across boots in the stand-in console).
+    // storehouse_fill on the looked-at store (a cheat: devcommands first).
     private static void Fill(string args)
     {
         if (!Terminal.m_cheat) Terminal.Run("devcommands");
@@ -150,7 +150,7 @@ public class ContentsTests
     [InlineData("armorcoffer", "HelmetBronze ArmorBronzeChest", "ArmorBronzeChest", -0.594f, 0.455f, 0.214f, 0.765f, null)]
     // Armory Rail: the first figure of six at x -1.875 (0.75 apart), the helmet of its full set over its head.
     [InlineData("armoryrail", "HelmetBronze CapeDeerHide ArmorBronzeChest ArmorBronzeLegs Club ShieldWood", "HelmetBronze", -1.875f, 1.65f, 0.75f, 1.1f, "storehouse_garment_ArmorBronzeChest_ChestTex")]
-    // Trophy Hall: unit 1 (0, 0.59) with its copy 0.48 below; a trophy hangs centred there as on a stand.
+    // Trophy Hall: unit 1 (0, 0.59), its copy at the unit's centre; a trophy hangs centred there as on a stand.
     [InlineData("trophyhall13x5", "TrophyBoar TrophyDeer", "TrophyDeer", 0f, 0.59f, 0.1f, 0.1f, null)]
     // Pantry: bay 1's vessel place (0.5, 0.25, box 0.4 x 0.3), the vessel drawn in the frame's material.
     [InlineData("pantry", "BarleyFlour BreadDough", "BarleyFlour", 0.5f, 0.25f, 0.4f, 0.3f, "storehouse_pantry")]
@@ -165,5 +165,25 @@ public class ContentsTests
         var c = at.Value.center;
         Assert.True(Mathf.Abs(c.x - x) <= w / 2 && Mathf.Abs(c.y - y) <= h / 2 && Mathf.Abs(c.z) < 0.1f, $"{item} drawn around {c}, its place is ({x}, {y}) ± ({w / 2}, {h / 2})");
         if (beside != null) Assert.NotNull(Place(store, beside));
+    }
+
+    // The model's own parts follow what is stored: a barrel's liquid stands as high as its stack fills it, and a
+    // hide panel takes the colour of the hide it holds.
+    [Fact]
+    public void CoopersRowLiquidRisesWithItsStackAndTheHidePanelTakesItsHidesTint()
+    {
+        Boot.Start();
+        var row = Built("coopersrow");
+        Assert.True(row.GetComponent<Container>().Interact(Game.Player, false, false));
+        InventoryGui.instance.ShiftClick(Game.Give("Tar", 10));
+        Engine.Frames(2);
+        float low = Place(row, "storehouse_coopersrow").Value.max.y;
+        InventoryGui.instance.ShiftClick(Game.Give("Tar", 30));
+        Engine.Frames(2);
+        Assert.True(Place(row, "storehouse_coopersrow").Value.max.y > low + 0.05f);
+
+        Built("hiderack", 4f);
+        Fill("1 TrollHide");
+        Assert.Contains(Drawn, d => d.material.name == "storehouse_hiderack tint TrollHide");
     }
 }
