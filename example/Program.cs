@@ -149,12 +149,13 @@ static class Program
                 Engine.Frames(70);   // the plug-in looks at the file once a second
                 return true;
             case "draws":
-                // The mod's own draw calls of the last frame (renderers, the frames themselves, are left out), by the nearest
-                // piece; a merged mesh sits at its store's matrix, so the centre of what it draws is shown too.
+                // The mod's own draw calls of the last frame (renderers, the frames themselves, are left out), by the piece
+                // nearest the draw's matrix; a merged mesh sits at its store's matrix, so the centre of what it draws is shown too.
                 foreach (var d in Graphics.Drawn.Where(d => d.by != "renderer"))
                 {
                     var at = d.matrices[0].MultiplyPoint3x4(d.mesh.bounds.center);
-                    int near = Game.World.Where(kv => kv.Value).OrderBy(kv => (kv.Value.transform.position - at).sqrMagnitude).Select(kv => kv.Key).FirstOrDefault();
+                    var from = d.matrices[0].GetPosition();
+                    int near = Game.World.Where(kv => kv.Value).OrderBy(kv => (kv.Value.transform.position - from).sqrMagnitude).Select(kv => kv.Key).FirstOrDefault();
                     Say($"{near,3} {d}, {d.mesh.vertexCount} vertices centred at {at}");
                 }
                 return true;
