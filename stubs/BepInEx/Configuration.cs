@@ -237,7 +237,6 @@ public class ConfigFile
         else if (saveOnInit) Save();
     }
 
-    public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return entries.Keys.ToList(); } }
     public int Count { get { lock (ioLock) return entries.Count; } }
     public bool ContainsKey(ConfigDefinition key) { lock (ioLock) return entries.ContainsKey(key); }
     public ConfigEntryBase this[ConfigDefinition key] { get { lock (ioLock) return entries[key]; } }

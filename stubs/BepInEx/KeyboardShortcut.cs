@@ -35,8 +35,6 @@ public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
 
     // The main key went down this frame while exactly the shortcut's modifiers are held.
     public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-    public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-    public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
     private bool ModifiersHeld()
     {

@@ -18,7 +18,6 @@ namespace Jotunn.Configs
     {
         public string Item { get; set; }
         public int Amount { get; set; } = 1;
-        public int AmountPerLevel { get; set; }
         public bool Recover { get; set; }
 
         public RequirementConfig() { }
@@ -27,7 +26,6 @@ namespace Jotunn.Configs
         {
             Item = item;
             Amount = amount;
-            AmountPerLevel = amountPerLevel;
             Recover = recover;
         }
 
@@ -45,7 +43,7 @@ namespace Jotunn.Configs
                     Main.Warn($"{owner}: requirement item '{rc.Item}' not found; left out.");
                     continue;
                 }
-                result.Add(new Piece.Requirement { m_resItem = item, m_amount = rc.Amount, m_amountPerLevel = rc.AmountPerLevel, m_recover = rc.Recover });
+                result.Add(new Piece.Requirement { m_resItem = item, m_amount = rc.Amount, m_recover = rc.Recover });
             }
             return result.ToArray();
         }

@@ -86,7 +86,4 @@ public sealed class ConfigurationManagerAttributes
     public string Category;
     public string DispName;
     public string Description;
-    public bool? Browsable;
-    public bool? ReadOnly;
-    public bool? IsAdvanced;
 }

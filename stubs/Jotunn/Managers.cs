@@ -78,8 +78,6 @@ namespace Jotunn.Managers
             ToScene(prefab);
         }
 
-        public void RemovePrefab(string name) => prefabs.Remove(name);
-
         internal Transform Container()
         {
             if (!container)
@@ -136,18 +134,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomPiece GetPiece(string name) => pieces.FirstOrDefault(p => p.PiecePrefab && p.PiecePrefab.name == name);
-
-        public void RemovePiece(string name)
-        {
-            var cp = GetPiece(name);
-            if (cp == null) return;
-            pieces.Remove(cp);
-            PrefabManager.Instance.RemovePrefab(name);
-            var table = GetPieceTable(cp.PieceTable);
-            if (table) table.m_pieces.Remove(cp.PiecePrefab);
-        }
-
         // By table name ("_HammerPieceTable") or tool name ("Hammer"): the boot's registry, else the tool's PieceTable.
         public PieceTable GetPieceTable(string name)
         {
@@ -183,8 +169,6 @@ namespace Jotunn.Managers
         private static ItemManager instance;
         public static ItemManager Instance => instance ??= new ItemManager();
 
-        public static event Action OnItemsRegistered;
-
         private readonly List<CustomItem> items = new();
         private readonly List<CustomRecipe> recipes = new();
 
@@ -210,8 +194,6 @@ namespace Jotunn.Managers
             Register();
             return true;
         }
-
-        public CustomItem GetItem(string name) => items.FirstOrDefault(i => i.ItemPrefab && i.ItemPrefab.name == name);
 
         // Into ObjectDB when there is one: items, then recipes whose item is known (looked up again if it was not).
         private void Register()
@@ -242,14 +224,7 @@ namespace Jotunn.Managers
                     ?.Invoke(db, null);
         }
 
-        internal void ResetMods() { items.Clear(); recipes.Clear(); OnItemsRegistered = null; }
-
-        // Stubs-only: the boot calls this when ObjectDB (and ZNetScene) are up: the items and recipes go in, then OnItemsRegistered.
-        public static void RaiseItemsRegistered()
-        {
-            Instance.Register();
-            Events.Raise(OnItemsRegistered, nameof(OnItemsRegistered));
-        }
+        internal void ResetMods() { items.Clear(); recipes.Clear(); }
     }
 
     public class LocalizationManager
@@ -268,9 +243,6 @@ namespace Jotunn.Managers
         public static SynchronizationManager Instance => instance ??= new SynchronizationManager();
 
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
-
-        // Single player: the local player is the admin.
-        public bool PlayerIsAdmin => true;
 
         internal static void ResetMods() => OnConfigurationSynchronized = null;
 
@@ -336,9 +308,6 @@ namespace Jotunn.Managers
             public Quaternion Rotation { get; set; } = IconRotation;
             public int Width { get; set; } = 128;
             public int Height { get; set; } = 128;
-            public float FieldOfView { get; set; } = 0.5f;
-            public float DistanceMultiplier { get; set; } = 1f;
-            public bool UseCache { get; set; }
 
             public RenderRequest(GameObject target) { Target = target; }
         }
@@ -349,9 +318,7 @@ namespace Jotunn.Entities
 {
     public class CustomLocalization
     {
-        private readonly Dictionary<string, Dictionary<string, string>> map = new(StringComparer.Ordinal);
-
-        // English words go straight into the game's Localization (a leading '$' is dropped); every language is kept.
+        // English words go into the game's Localization (a leading '$' is dropped); other languages are not shown here.
         public void AddTranslation(string language, Dictionary<string, string> words)
         {
             if (words == null) return;
@@ -361,14 +328,7 @@ namespace Jotunn.Entities
         public void AddTranslation(string language, string token, string translation)
         {
             if (string.IsNullOrEmpty(token)) return;
-            var key = token.TrimStart('$');
-            language ??= "English";
-            if (!map.TryGetValue(language, out var words)) map[language] = words = new Dictionary<string, string>(StringComparer.Ordinal);
-            words[key] = translation;
-            if (language == "English") Localization.Words[key] = translation;
+            if ((language ?? "English") == "English") Localization.Words[token.TrimStart('$')] = translation;
         }
-
-        public IReadOnlyDictionary<string, string> GetTranslations(string language) =>
-            map.TryGetValue(language, out var words) ? words : new Dictionary<string, string>();
     }
 }

@@ -26,13 +26,6 @@ public struct Bounds : IEquatable<Bounds>, IFormattable
         Vector3 lo = min, hi = max;
         return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
     }
-    public bool Intersects(Bounds b)
-    {
-        Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-        return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-    }
-    public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
-    public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
 
     public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
     public static bool operator !=(Bounds a, Bounds b) => !(a == b);
@@ -71,7 +64,6 @@ public struct Rect : IEquatable<Rect>, IFormattable
 
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     public bool Contains(Vector3 p) => Contains((Vector2)p);
-    public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
 
     public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
     public static bool operator !=(Rect a, Rect b) => !(a == b);

@@ -20,15 +20,9 @@ public struct Color : IEquatable<Color>, IFormattable
     public static Color clear => new(0, 0, 0, 0);
     public static Color red => new(1, 0, 0, 1);
     public static Color green => new(0, 1, 0, 1);
-    public static Color blue => new(0, 0, 1, 1);
     public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
     public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
     public static Color grey => gray;
-    public static Color cyan => new(0, 1, 1, 1);
-    public static Color magenta => new(1, 0, 1, 1);
-
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-    public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
 
     public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color x, Color y, float t) =>
@@ -78,23 +72,4 @@ public struct Color32 : IEquatable<Color32>, IFormattable
     public override string ToString() => ToString(null, null);
     public string ToString(string format, IFormatProvider _) =>
         $"RGBA({Fmt.I(r, format)}, {Fmt.I(g, format)}, {Fmt.I(b, format)}, {Fmt.I(a, format)})";
-}
-
-// Html colour strings, as BepInEx writes Color settings: "RRGGBBAA" out, "#RGB", "#RRGGBB", "#RRGGBBAA" (hash optional) in.
-public static class ColorUtility
-{
-    public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-    public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
-    public static bool TryParseHtmlString(string s, out Color color)
-    {
-        color = default;
-        if (string.IsNullOrEmpty(s)) return false;
-        s = s.Trim().TrimStart('#');
-        if (s.Length == 3 || s.Length == 4) s = string.Concat(System.Linq.Enumerable.Select(s, ch => new string(ch, 2)));
-        if (s.Length != 6 && s.Length != 8) return false;
-        if (!uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
-        if (s.Length == 6) v = (v << 8) | 0xFF;
-        color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-        return true;
-    }
 }

@@ -108,8 +108,6 @@ public class MonoBehaviour : Behaviour
 
     public MonoBehaviour() { msgs = Messages.For(GetType()); }
 
-    public bool useGUILayout { get; set; } = true;
-
     internal override void AfterClone(GameObject owner)
     {
         base.AfterClone(owner);
@@ -133,13 +131,10 @@ public class MonoBehaviour : Behaviour
     }
 
     // Invoke: runs a method by name after a delay, on the frame loop.
-    public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
+    public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
     public void CancelInvoke() => Engine.CancelInvokes(this, null);
     public void CancelInvoke(string methodName) => Engine.CancelInvokes(this, methodName);
     public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-
-    public static void print(object message) => Debug.Log(message);
 }
 
 // The messages a MonoBehaviour type answers, found by name like the engine does (any access, inherited too).

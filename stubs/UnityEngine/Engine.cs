@@ -30,10 +30,8 @@ public static class Engine
     {
         public MonoBehaviour mb;
         public string method;
-        public float due, repeat;
+        public float due;
     }
-
-    public static bool InFrame => inFrame;
 
     public static void Frames(int n)
     {
@@ -109,9 +107,8 @@ public static class Engine
         foreach (var p in invokes.ToArray())
         {
             if (!invokes.Contains(p) || p.due > Time.time + 1e-6f) continue;
-            if (p.mb.destroyed) { invokes.Remove(p); continue; }
-            if (p.repeat > 0f) p.due += p.repeat; else invokes.Remove(p);
-            if (!p.mb.gameObject.IsLive) continue;
+            invokes.Remove(p);
+            if (p.mb.destroyed || !p.mb.gameObject.IsLive) continue;
             var m = p.mb.msgs.Find(p.method);
             if (m is null) Debug.LogError($"Trying to Invoke method: {p.mb.GetType().Name}.{p.method} couldn't be called.");
             else p.mb.Call(m);
@@ -130,8 +127,8 @@ public static class Engine
 
     internal static void ScheduleDestroy(Object obj, float t) => pendingDestroys.Add((obj, Time.time + Math.Max(0f, t)));
 
-    internal static void AddInvoke(MonoBehaviour mb, string method, float time, float repeat)
-        => invokes.Add(new Pending { mb = mb, method = method, due = Time.time + Math.Max(0f, time), repeat = repeat });
+    internal static void AddInvoke(MonoBehaviour mb, string method, float time)
+        => invokes.Add(new Pending { mb = mb, method = method, due = Time.time + Math.Max(0f, time) });
 
     internal static void CancelInvokes(MonoBehaviour mb, string method)
         => invokes.RemoveAll(p => ReferenceEquals(p.mb, mb) && (method == null || p.method == method));

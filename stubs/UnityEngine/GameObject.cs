@@ -287,8 +287,4 @@ public sealed class GameObject : Object
         }
         return null;
     }
-
-    public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-    public static GameObject[] FindGameObjectsWithTag(string tag)
-        => registry.ToArray().OfType<GameObject>().Where(g => !g.destroyed && !g.IsAsset && g.activeInHierarchy && g.m_Tag == tag).ToArray();
 }

@@ -50,7 +50,6 @@ public class GUISkin
     public GUIStyle label = new() { name = "label", normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) }, wordWrap = false };
     public GUIStyle box = new() { name = "box", normal = { textColor = new Color(0.8f, 0.8f, 0.8f, 1f) }, alignment = TextAnchor.UpperCenter, wordWrap = true };
     public GUIStyle button = new() { name = "button", normal = { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) }, alignment = TextAnchor.MiddleCenter };
-    public GUIStyle textField = new() { name = "textfield" };
     public GUIStyle window = new() { name = "window" };
 }
 
@@ -113,7 +112,4 @@ public static class Screen
     // Settable here so the example can pick a resolution.
     public static int width { get; set; } = 1920;
     public static int height { get; set; } = 1080;
-    public static float dpi { get; set; } = 96f;
-    public static bool fullScreen { get; set; } = true;
-    public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
 }

@@ -99,10 +99,6 @@ namespace UnityEngine
         public int GetPropertyCount() => props.Length;
         public string GetPropertyName(int propertyIndex) => Prop_(propertyIndex).name;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => Prop_(propertyIndex).type;
-        public int GetPropertyNameId(int propertyIndex) => PropertyToID(Prop_(propertyIndex).name);
-        public int FindPropertyIndex(string propertyName) => Array.FindIndex(props, p => p.name == propertyName);
-        public float GetPropertyDefaultFloatValue(int propertyIndex) => Prop_(propertyIndex).value is float f ? f : 0f;
-        public Vector4 GetPropertyDefaultVectorValue(int propertyIndex) => Prop_(propertyIndex).value switch { Color c => c, Vector4 v => v, _ => Vector4.zero };
 
         Prop Prop_(int i)
         {
@@ -119,7 +115,6 @@ namespace UnityEngine
         // Values by property name: Color, float, Vector4, Texture (ints are kept as floats, as Unity does).
         Dictionary<string, object> values = new(StringComparer.Ordinal);
         List<string> keywords = new();
-        Dictionary<string, string> tags = new(StringComparer.Ordinal);
         int queue = -1;
 
         public Material(Shader shader)
@@ -139,7 +134,6 @@ namespace UnityEngine
             sh = source.sh;
             values = new Dictionary<string, object>(source.values, StringComparer.Ordinal);
             keywords = new List<string>(source.keywords);
-            tags = new Dictionary<string, string>(source.tags, StringComparer.Ordinal);
             queue = source.queue;
             enableInstancing = source.enableInstancing;
             doubleSidedGI = source.doubleSidedGI;
@@ -154,8 +148,6 @@ namespace UnityEngine
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get; set; }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
 
         public bool HasProperty(string name) => name != null && (values.ContainsKey(name) || (sh && sh.Has(name)));
         public bool HasProperty(int nameID) => HasProperty(Shader.IdName(nameID));
@@ -196,18 +188,7 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = value?.Distinct().ToList() ?? new List<string>(); }
-
-        public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) tags.Remove(tag); else tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null) throw new ArgumentNullException(nameof(mat));
-            values = new Dictionary<string, object>(mat.values, StringComparer.Ordinal);
-            keywords = new List<string>(mat.keywords);
-        }
 
         protected internal override Object CloneObject()
         {
@@ -221,14 +202,11 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> values = new(StringComparer.Ordinal);
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public void SetFloatArray(string name, float[] values) => this.values[name] = values?.Clone();
-        public void SetVectorArray(string name, Vector4[] values) => this.values[name] = values?.Clone();
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdName(nameID), value);
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdName(nameID), value);
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdName(nameID), value);

@@ -8,7 +8,6 @@ public static class Mathf
     public const float PI = MathF.PI;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float NegativeInfinity = float.NegativeInfinity;
     public static readonly float Epsilon = float.Epsilon;
 
@@ -47,7 +46,6 @@ public static class Mathf
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Floor(float f) => MathF.Floor(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
 
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
@@ -60,24 +58,18 @@ public static class Mathf
         return to * t + from * (1f - t);
     }
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
     public static float MoveTowards(float current, float target, float maxDelta) =>
         Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-    public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
 
     public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 
     public static float HalfToFloat(ushort v) => (float)BitConverter.UInt16BitsToHalf(v);
-    public static ushort FloatToHalf(float v) => BitConverter.HalfToUInt16Bits((Half)v);
-    public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-    public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
 }
 
 // Seeded System.Random; same seed, same sequence (not Unity's generator).
 public static class Random
 {
     static System.Random rng = new(0);
-    public static void InitState(int seed) => rng = new System.Random(seed);
     public static float value => (float)rng.NextDouble();
     public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
     public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);

@@ -36,8 +36,6 @@ public class Collider : Component
             return b;
         }
     }
-
-    public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 }
 
 public class PhysicMaterial : Object { }
@@ -101,9 +99,7 @@ public static class Physics
 {
     public const int IgnoreRaycastLayer = 1 << 2;
     public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-    public const int AllLayers = ~0;
     public static bool queriesHitTriggers { get; set; } = true;
-    public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
     // Every hit of the ray within maxDistance, nearest first. A ray starting inside a box does not hit it (as in Unity).
     static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)

@@ -36,14 +36,6 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
     }
 
-    public void ToAngleAxis(out float angle, out Vector3 axis)
-    {
-        var q = normalized;
-        angle = 2f * MathF.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-        float s = MathF.Sqrt(MathF.Max(0f, 1f - q.w * q.w));
-        axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-    }
-
     // Unity applies z first, then x, then y: q = Y * X * Z.
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
@@ -86,34 +78,6 @@ public struct Quaternion : IEquatable<Quaternion>, IFormattable
     {
         float n = Dot(q, q);
         return n < Mathf.Epsilon ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
-    }
-
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return d > 1f - 1e-6f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        float d = Dot(a, b);
-        if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        if (d > 0.9995f) return Lerp(a, b, t);
-        float th = MathF.Acos(d), s = MathF.Sin(th);
-        float wa = MathF.Sin((1f - t) * th) / s, wb = MathF.Sin(t * th) / s;
-        return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-    }
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-    {
-        float a = Angle(from, to);
-        return a == 0f ? to : SlerpUnclamped(from, to, MathF.Min(1f, maxDegrees / a));
     }
 
     // The rotation whose +z looks along forward and whose +y is as close to up as it can be.

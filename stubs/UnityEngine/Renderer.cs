@@ -26,13 +26,7 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public bool forceRenderingOff { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1;
-        // Nothing is drawn by a camera here; "visible" means it would be drawn.
-        public bool isVisible => on && gameObject && gameObject.activeInHierarchy && SourceMesh();
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
@@ -61,9 +55,6 @@ namespace UnityEngine
             instances.Add(copy);
             return copy;
         }
-
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(mats); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         internal virtual Mesh SourceMesh() => null;
 
@@ -98,7 +89,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
         internal override Mesh SourceMesh() => GetComponent<MeshFilter>()?.sharedMesh;
     }
 
@@ -132,7 +122,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
         public Transform[] bones { get => (Transform[])boneList.Clone(); set => boneList = value == null ? new Transform[0] : (Transform[])value.Clone(); }
-        public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
         internal override Mesh SourceMesh() => sharedMesh;
 
@@ -144,9 +133,6 @@ namespace UnityEngine
             if (!sharedMesh) { mesh.Clear(); return; }
             mesh.CopyFrom(sharedMesh);
         }
-
-        public float GetBlendShapeWeight(int index) => 0f;
-        public void SetBlendShapeWeight(int index, float value) { }
     }
 
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
@@ -164,16 +150,12 @@ namespace UnityEngine
         }
     }
 
-    public enum LODFadeMode { None = 0, CrossFade = 1, SpeedTree = 2 }
-
     public class LODGroup : Component
     {
         LOD[] lods = new LOD[0];
         public bool enabled { get; set; } = true;
         public Vector3 localReferencePoint { get; set; }
         public float size { get; set; } = 1f;
-        public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
         public int lodCount => lods.Length;
 
         public LOD[] GetLODs() => lods.Select(l => new LOD(l.screenRelativeTransitionHeight, l.renderers == null ? new Renderer[0] : (Renderer[])l.renderers.Clone()) { fadeTransitionWidth = l.fadeTransitionWidth }).ToArray();
@@ -190,7 +172,6 @@ namespace UnityEngine
             localReferencePoint = transform.InverseTransformPoint(b.center);
             size = Math.Max(b.size.x, Math.Max(b.size.y, b.size.z));
         }
-        public void ForceLOD(int index) { }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -202,8 +183,6 @@ namespace UnityEngine
     {
         bool playing;
         public bool isPlaying => playing;
-        public bool isStopped => !playing;
-        public int particleCount => 0;
         public void Play() => playing = true;
         public void Play(bool withChildren) => playing = true;
         public void Stop() => playing = false;

@@ -11,18 +11,11 @@ namespace UnityEngine
         static double now, unscaled, realtime;
         public static float timeScale = 1f;
         public static float time => (float)now;
-        public static double timeAsDouble => now;
         public static float unscaledTime => (float)unscaled;
-        public static double unscaledTimeAsDouble => unscaled;
         public static float deltaTime => Engine.Step * timeScale;
         public static float unscaledDeltaTime => Engine.Step;
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)now;
-        public static float timeSinceLevelLoad => (float)now;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)realtime;
-        public static double realtimeSinceStartupAsDouble => realtime;
 
         internal static void Advance(float step)
         {
@@ -43,7 +36,7 @@ namespace UnityEngine
     // Keys are pressed by the host (Input.Press) and held for one frame.
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new(), down = new(), up = new();
+        static readonly HashSet<KeyCode> held = new(), down = new();
 
         // Holds the keys down from now until the end of the next frame; GetKeyDown is true for that frame.
         public static void Press(params KeyCode[] keys)
@@ -54,34 +47,15 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString { get; set; } = "";
 
-        // End of frame: what was held is released (GetKeyUp during the next frame).
+        // End of frame: what was held is released.
         internal static void EndFrame()
         {
-            up.Clear();
-            up.UnionWith(held);
             held.Clear();
             down.Clear();
-            mouseScrollDelta = default;
-            inputString = "";
         }
 
-        internal static void Reset()
-        {
-            held.Clear(); down.Clear(); up.Clear();
-            mousePosition = default;
-            mouseScrollDelta = default;
-            inputString = "";
-        }
+        internal static void Reset() => EndFrame();
     }
 
     public enum KeyCode
@@ -113,16 +87,8 @@ namespace UnityEngine
         public static event Action<string, string, LogType> logMessageReceived;
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => Engine.Headless;
         public static string version { get; set; } = "0.220.5";
-        public static string unityVersion => "2022.3.62f1";
-        public static string productName { get; set; } = "Valheim";
         public static string dataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "valheim_Data");
-        public static string persistentDataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "persistent");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
         public static bool QuitRequested { get; private set; }
 
         // Raises quitting once, like the player on its way out; the host decides when to stop.
@@ -148,10 +114,6 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType
             => Engine.Headless ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Direct3D11;
         public static bool supportsAsyncGPUReadback => !Engine.Headless;
-        public static string graphicsDeviceName => Engine.Headless ? "Null Device" : "Stand-in GPU";
-        public static int processorCount => Environment.ProcessorCount;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string deviceUniqueIdentifier => "stand-in";
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -174,13 +136,10 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
@@ -212,17 +171,6 @@ namespace UnityEngine
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0) mask |= 1 << l;
-            }
-            return mask;
-        }
     }
 }
 

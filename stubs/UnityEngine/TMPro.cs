@@ -11,7 +11,6 @@ public class TMP_Text : MaskableGraphic
 {
     public string text = "";
     public float fontSize = 36f;
-    public float fontSizeMin = 18f, fontSizeMax = 72f;
     public bool enableAutoSizing;
     public bool richText = true;
     public TextOverflowModes overflowMode = TextOverflowModes.Overflow;
@@ -23,8 +22,6 @@ public class TMP_Text : MaskableGraphic
         get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace;
         set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
     }
-
-    public void SetText(string value) => text = value ?? "";
 }
 
 public class TextMeshProUGUI : TMP_Text { }

@@ -29,10 +29,8 @@ public class Texture : Object
     public virtual int height { get => h; set => throw new NotSupportedException("Texture.height can't be set."); }
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-    public int anisoLevel { get; set; } = 1;
     public virtual bool isReadable => false;
     public virtual int mipmapCount => 1;
-    public Vector2 texelSize => new(w > 0 ? 1f / w : 0f, h > 0 ? 1f / h : 0f);
 
     internal void Allocate(int width, int height)
     {
@@ -77,7 +75,7 @@ public class Texture2D : Texture
 {
     bool readable = true;
     bool mips;
-    static Texture2D white, black;
+    static Texture2D white;
 
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -93,7 +91,6 @@ public class Texture2D : Texture
     public override int mipmapCount => mips ? 1 + (int)MathF.Floor(MathF.Log2(Math.Max(1, Math.Max(w, h)))) : 1;
 
     public static Texture2D whiteTexture => white ? white : white = Solid("UnityWhite", new Color32(255, 255, 255, 255));
-    public static Texture2D blackTexture => black ? black : black = Solid("UnityBlack", new Color32(0, 0, 0, 255));
     static Texture2D Solid(string name, Color32 c)
     {
         var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -246,7 +243,6 @@ public class RenderTexture : Texture
     public bool IsCreated() => created;
     public bool Create() { created = true; return true; }
     public void Release() { created = false; }
-    public void DiscardContents() { }
 
     public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
         RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
@@ -293,7 +289,6 @@ public sealed class Sprite : Object
 
     public Texture2D texture => tex;
     public Rect rect => area;
-    public Rect textureRect => area;
     // In pixels from the rect's bottom-left corner, as Unity reports it.
     public Vector2 pivot => pivotPx;
     public float pixelsPerUnit => ppu;

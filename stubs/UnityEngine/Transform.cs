@@ -61,12 +61,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => lp; set { lp = value; MarkDirty(true); } }
     public Quaternion localRotation { get => lr; set { lr = value; MarkDirty(true); } }
     public Vector3 localScale { get => ls; set { ls = value; MarkDirty(true); } }
-    public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-
-    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-    {
-        lp = localPosition; lr = localRotation; MarkDirty(true);
-    }
 
     // ---- world pose ----
     public Vector3 position
@@ -82,12 +76,6 @@ public class Transform : Component, IEnumerable
     }
 
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-
-    public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-    {
-        this.position = position;
-        this.rotation = rotation;
-    }
 
     // The scale part of the world matrix once its rotation is taken out (exact without skew).
     public Vector3 lossyScale
@@ -125,8 +113,6 @@ public class Transform : Component, IEnumerable
     public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-    public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-    public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
     public void Translate(Vector3 translation, Space relativeTo = Space.Self)
         => position += relativeTo == Space.World ? translation : TransformDirection(translation);
@@ -147,13 +133,6 @@ public class Transform : Component, IEnumerable
         else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
     }
 
-    public void RotateAround(Vector3 point, Vector3 axis, float angle)
-    {
-        var q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
-
     public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
     public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
     public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -166,8 +145,6 @@ public class Transform : Component, IEnumerable
     // ---- hierarchy ----
     public Transform parent { get => parentT; set => SetParent(value, true); }
     public Transform root { get { var t = this; while (t.parentT is not null) t = t.parentT; return t; } }
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
 
     public void SetParent(Transform p) => SetParent(p, true);
 
@@ -246,14 +223,6 @@ public class Transform : Component, IEnumerable
         var list = parentT.children;
         list.Remove(this);
         list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-    }
-
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-    public void DetachChildren()
-    {
-        foreach (var c in children.ToArray()) c.SetParent(null, true);
     }
 
     // Enumerates the children by index, like Unity (a child moved away meanwhile is skipped).

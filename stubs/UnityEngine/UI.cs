@@ -10,7 +10,6 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         public Vector2 anchorMin = new(0.5f, 0.5f);
         public Vector2 anchorMax = new(0.5f, 0.5f);
@@ -96,8 +95,6 @@ namespace UnityEngine
         public RenderMode renderMode;
         public int sortingOrder;
         public float scaleFactor = 1f;
-        public float referencePixelsPerUnit = 100f;
-        public bool overrideSorting, pixelPerfect;
 
         // The top-most Canvas above (or at) this one.
         public Canvas rootCanvas
@@ -119,7 +116,6 @@ namespace UnityEngine
         float alpha = 1f, fadeFrom, fadeTo, fadeStart, fadeTime;
         bool fading, fadeUnscaled;
         Color color = Color.white;
-        public bool cull;
 
         static float Now(bool unscaled) => unscaled ? Time.unscaledTime : Time.time;
 
@@ -147,7 +143,6 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 }
 
@@ -185,24 +180,17 @@ namespace UnityEngine.UI
         }
 
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.Fade(alpha, duration, ignoreTimeScale);
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite;
-        public Sprite overrideSprite;
         public Type type;
-        public bool preserveAspect;
-        public float fillAmount = 1f;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -212,15 +200,11 @@ namespace UnityEngine.UI
         public Direction direction;
         public float value;
         public float size = 0.2f;
-        public int numberOfSteps;
-        public RectTransform handleRect;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
     }
 
     // Scroll position is the content's place against the viewport, as in Unity: vertical 1 is the content's top at
@@ -228,12 +212,9 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
         public RectTransform content;
         public RectTransform viewport;
         public bool horizontal = true, vertical = true, inertia = true;
-        public MovementType movementType = MovementType.Elastic;
-        public float scrollSensitivity = 1f, decelerationRate = 0.135f;
         public Vector2 velocity;
         public Scrollbar horizontalScrollbar, verticalScrollbar;
 
@@ -286,6 +267,5 @@ namespace UnityEngine.UI
             get => new(horizontalNormalizedPosition, verticalNormalizedPosition);
             set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; }
         }
-        public void StopMovement() => velocity = Vector2.zero;
     }
 }

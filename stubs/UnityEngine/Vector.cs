@@ -102,8 +102,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Magnitude(Vector3 v) => v.magnitude;
-    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
@@ -115,7 +113,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
         return d < float.Epsilon ? zero : n * (Dot(v, n) / d);
     }
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 MoveTowards(Vector3 a, Vector3 b, float step)
     {
         Vector3 d = b - a; float m = d.magnitude;

@@ -12,8 +12,6 @@ public class Container : MonoBehaviour
     public int m_width = 3;
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
-    public bool m_checkGuardStone;
-    public bool m_autoDestroyEmpty;
     public GameObject m_open;
     public GameObject m_closed;
 
@@ -70,7 +68,6 @@ public class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
-    public string GetHoverName() => m_name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
@@ -88,8 +85,6 @@ public class Container : MonoBehaviour
         InventoryGui.instance.Show(this);
         return true;
     }
-
-    public bool IsInUse() => m_inUse;
 
     public void SetInUse(bool inUse)
     {

@@ -41,7 +41,6 @@ public static class Game
         Dir = Path.GetFullPath(gameDir);
         Server = server;
         Engine.Headless = server;
-        ZNet.m_isDedicated = server;
 
         string bep = Path.Combine(Dir, "BepInEx");
         string plugins = Path.Combine(bep, "plugins");

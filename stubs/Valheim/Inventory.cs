@@ -11,26 +11,22 @@ public class Inventory
     private const int currentVersion = 106;
 
     public string m_name = "";
-    public Sprite m_bkg;
     public Action m_onChanged;
 
     private int m_width = 4;
     private int m_height = 4;
     private List<ItemData> m_inventory = new List<ItemData>();
-    private float m_totalWeight;
     // Set while Load adds the saved stacks: they raise one change at the end, not one each.
     private bool m_loading;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     // The live list: changing an item's m_gridPos moves it.
@@ -39,20 +35,11 @@ public class Inventory
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public bool ContainsItem(ItemData item) => m_inventory.Contains(item);
-    public float GetTotalWeight() => m_totalWeight;
 
     public ItemData GetItemAt(int x, int y)
     {
         foreach (ItemData item in m_inventory) if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
         return null;
-    }
-
-    public int CountItems(string name, int quality = -1)
-    {
-        int n = 0;
-        foreach (ItemData item in m_inventory)
-            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) n += item.m_stack;
-        return n;
     }
 
     // Fits when the partial stacks of that item and the free cells together hold the stack.
@@ -247,8 +234,6 @@ public class Inventory
     private void Changed()
     {
         if (m_loading) return;
-        m_totalWeight = 0f;
-        foreach (ItemData i in m_inventory) m_totalWeight += i.GetWeight();
         m_onChanged?.Invoke();
     }
 

@@ -31,7 +31,6 @@ public class InventoryGui : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance && instance.m_visible;
-    public bool IsContainerOpen() => m_currentContainer;
 
     // Opens the screen, with this container beside the player's inventory (null: the inventory alone).
     public void Show(Container container, int activeGroup = 1)

@@ -47,12 +47,8 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_teleportable = true;
-            public float m_maxDurability = 100f;
-            public bool m_useDurability;
             public string m_setName = "";
-            public int m_setSize;
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public Material m_armorMaterial;
@@ -65,7 +61,6 @@ public class ItemDrop : MonoBehaviour
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
-            public float m_foodBurnTime;
             public List<ItemStand.OrientationSettings> m_itemStandOffsets = new List<ItemStand.OrientationSettings>();
         }
 
@@ -76,28 +71,6 @@ public class ItemDrop : MonoBehaviour
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
-
-        public bool IsEquipable()
-        {
-            switch (m_shared.m_itemType)
-            {
-                case ItemType.Tool: case ItemType.OneHandedWeapon: case ItemType.TwoHandedWeapon: case ItemType.TwoHandedWeaponLeft:
-                case ItemType.Bow: case ItemType.Shield: case ItemType.Helmet: case ItemType.Chest: case ItemType.Legs:
-                case ItemType.Shoulder: case ItemType.Ammo: case ItemType.Torch: case ItemType.Utility: case ItemType.Trinket:
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
-        public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon
-            or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Torch;
-
-        public float GetWeight() => m_shared.m_weight * m_stack;
-        public float GetNonStackedWeight() => m_shared.m_weight;
-        public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
-        public float GetBaseBlockPower() => m_shared.m_blockPower + Mathf.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel;
-        public float GetMaxDurability() => m_shared.m_maxDurability;
 
         public Sprite GetIcon()
         {

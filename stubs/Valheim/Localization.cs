@@ -13,8 +13,6 @@ public class Localization
 
     private void AddWord(string key, string value) => Words[key] = value;
 
-    public string GetSelectedLanguage() => "English";
-
     // "$item_wood x2" -> "Wood x2"; an unknown token becomes "[token]", as in the game.
     public string Localize(string text)
     {

@@ -19,41 +19,31 @@ public class Piece : MonoBehaviour
     public bool m_notOnWood;
     public bool m_notOnTiltingSurface;
     public bool m_notOnFloor;
-    public bool m_allowedInDungeons;
-    public bool m_canBeRemoved = true;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-
-    // Whether the placement ghost shows as invalid (the game tints it red).
-    private bool m_invalidPlacementHighlight;
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
-    public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
-    public bool IsInvalidPlacementHighlighted() => m_invalidPlacementHighlight;   // stubs-only
+    // The game tints the placement ghost red; nothing is drawn here.
+    public void SetInvalidPlacementHeightlight(bool enabled) { }
 }
 
 public class PieceTable : MonoBehaviour
 {
     // The build menu's pieces, in menu order.
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_canRemovePieces = true;
 }
 
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_rangeBuild = 10f;
 }
 
 public class WearNTear : MonoBehaviour
@@ -84,7 +74,6 @@ public class ItemStand : MonoBehaviour
     }
 
     public Transform m_attachOther;
-    public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
 }
 
 public class CookingStation : MonoBehaviour

@@ -28,7 +28,6 @@ public class Player : Humanoid
     public static Player m_localPlayer;
 
     public PieceTable m_buildPieces;
-    public float m_maxPlaceDistance = 8f;
 
     private long m_playerID = 1L;
     private GameObject m_hovering;
@@ -37,8 +36,7 @@ public class Player : Humanoid
     private int m_placeRayMask;
     private List<Piece> m_availablePieces = new List<Piece>();
 
-    // Stubs-only placement input: the chosen piece, the aim ray (the game's camera ray) and the turn.
-    private GameObject m_selectedPiece;
+    // Stubs-only placement input: the aim ray (the game's camera ray) and the turn.
     private Vector3 m_aimOrigin;
     private Vector3 m_aimDirection = Vector3.down;
     private float m_placeYaw;
@@ -72,12 +70,10 @@ public class Player : Humanoid
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_name;
     public GameObject GetHoverObject() => m_hovering;
 
     // Stubs-only: what the crosshair is on.
     public void SetHoverObject(GameObject hover) => m_hovering = hover;
-    public void SetPlayerID(long id) => m_playerID = id;
 
     // Shown on screen in the game; printed here.
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -99,13 +95,10 @@ public class Player : Humanoid
         }
     }
 
-    public List<Piece> GetAvailablePieces() { UpdateAvailablePiecesList(); return m_availablePieces; }   // stubs-only
-
     // ---- placement (stubs-only entry points; the judging is the game's UpdatePlacementGhost) ----
 
     public GameObject PlacementGhost => m_placementGhost;
     public PlacementStatus GetPlacementStatus() => m_placementStatus;
-    public bool PlacementGhostShownValid => m_placementGhost && m_placementGhost.GetComponent<Piece>() is Piece p && p && !p.IsInvalidPlacementHighlighted();
 
     // Chooses the piece to place (null puts the hammer away), making its ghost: a copy named as the prefab,
     // without a ZDO.
@@ -113,7 +106,6 @@ public class Player : Humanoid
     {
         if (m_placementGhost) Object.DestroyImmediate(m_placementGhost);
         m_placementGhost = null;
-        m_selectedPiece = prefab;
         if (!prefab) return;
         ZNetView.m_forceDisableInit = true;
         try { m_placementGhost = Object.Instantiate(prefab); }
@@ -135,15 +127,6 @@ public class Player : Humanoid
 
     // Aims straight down at (x, z) from high above.
     public void AimPlacementAt(Vector3 point, float yaw) => AimPlacement(point + Vector3.up * 50f, Vector3.down, yaw);
-
-    // Judges the ghost where it is aimed and places a copy of the piece there when valid; null when not.
-    public GameObject PlaceSelectedPiece()
-    {
-        if (!m_selectedPiece || !m_placementGhost) return null;
-        UpdatePlacementGhost(false);
-        if (m_placementStatus != PlacementStatus.Valid) return null;
-        return Object.Instantiate(m_selectedPiece, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone)

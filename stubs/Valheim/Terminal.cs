@@ -74,12 +74,6 @@ public class Terminal : MonoBehaviour
 
         public int Length => Args.Length;
         public string this[int i] => Args[i];
-
-        public bool TryParameterInt(int parameter, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameter < Args.Length && int.TryParse(Args[parameter], out value);
-        }
     }
 
     // Prints one line of output.

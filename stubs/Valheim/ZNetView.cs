@@ -5,9 +5,6 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
-    public bool m_persistent = true;
-    public bool m_distant;
-
     // Set by ZNetScene.CreateObject: the record the next view to wake takes instead of a new one.
     public static ZDO m_initZDO;
     // Set while a ghost or a throw-away copy is made: views that wake then get no record.
@@ -31,7 +28,6 @@ public class ZNetView : MonoBehaviour
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject));
             m_zdo.SetRotation(transform.rotation);
         }
-        m_zdo.m_persistent = m_persistent;
     }
 
     private void LateUpdate()
@@ -45,9 +41,8 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { Init(); return m_zdo; }
     public bool IsValid() { Init(); return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() => IsValid();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.instance.GetMyID()); }
+    public void ClaimOwnership() { }   // single player: every record is owned here
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
-    public void ResetZDO() => m_zdo = null;
 
     // Stubs-only: this view never takes a record (a placement ghost, even if it wakes later).
     internal void SkipInit() { m_inited = true; m_zdo = null; }
@@ -56,16 +51,9 @@ public class ZNetView : MonoBehaviour
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    // Stubs-only: set by the boot for a dedicated server.
-    public static bool m_isDedicated;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-
-    public bool IsServer() => true;
-    public bool IsDedicated() => m_isDedicated;
-    public static bool IsSinglePlayer => !m_isDedicated;
-    public long GetUID() => ZDOMan.instance.GetMyID();
 }
 
 public class ZNetScene : MonoBehaviour
@@ -96,8 +84,6 @@ public class ZNetScene : MonoBehaviour
     }
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject p) && p ? p : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public bool IsAreaReady(Vector3 point) => true;
 
     // Removes the object and its record, as the game does for a piece taken down.
     public void Destroy(GameObject go)
@@ -117,13 +103,5 @@ public class ZNetScene : MonoBehaviour
         GameObject go = Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
         ZNetView.m_initZDO = null;
         return go;
-    }
-
-    // Stubs-only: one object for every record that has none yet.
-    public List<GameObject> CreateObjects(IEnumerable<ZDO> zdos)
-    {
-        var made = new List<GameObject>();
-        foreach (ZDO zdo in new List<ZDO>(zdos)) { GameObject go = CreateObject(zdo); if (go) made.Add(go); }
-        return made;
     }
 }

@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Text;
-using UnityEngine;
 
 public class ZPackage
 {
@@ -37,36 +36,21 @@ public class ZPackage
     public void Write(long data) => m_writer.Write(data);
     public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(byte data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
-    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
-    public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public byte ReadByte() => m_reader.ReadByte();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public Vector2i ReadVector2i() { int x = ReadInt(); return new Vector2i(x, ReadInt()); }
-    public Vector3 ReadVector3() { float x = ReadSingle(), y = ReadSingle(); return new Vector3(x, y, ReadSingle()); }
-    public Quaternion ReadQuaternion() { float x = ReadSingle(), y = ReadSingle(), z = ReadSingle(); return new Quaternion(x, y, z, ReadSingle()); }
-    public ZDOID ReadZDOID() { long user = ReadLong(); return new ZDOID(user, ReadUInt()); }
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
 }
