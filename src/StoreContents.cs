@@ -189,7 +189,7 @@ internal sealed class StoreContents : MonoBehaviour
                 int g = unit.Group;
                 Quaternion trim = model.crateTurns is { } turns && g < turns.Count ? turns[g] : Quaternion.identity;
                 // Fitted as ExtentIn measures it; the second variant is the layout mirrored across x.
-                float sc = (l.Scale ?? l.Longest / Mathf.Max(0.0001f, Mathf.Max(look.Bounds.size.x, Mathf.Max(look.Bounds.size.y, look.Bounds.size.z)))) * grow;
+                float sc = (l.Scale ?? Scaled(l.Longest, look)) * grow;
                 foreach ((Vector3 p, Quaternion r) in l.Stacks[s.K].Take(s.Cap))
                     ats.Add(s.Variant == 1
                         ? Matrix4x4.TRS(model.crateFloors[g] + trim * new Vector3(-p.x, p.y, p.z), trim * new Quaternion(r.x, -r.y, -r.z, r.w), Vector3.one * sc)
@@ -225,7 +225,7 @@ internal sealed class StoreContents : MonoBehaviour
             if (looks[plan.Items[o]] is { } look)
             {
                 StoreModel.Label lb = model.Labels[i];
-                float sc = lb.Longest / Mathf.Max(0.0001f, Mathf.Max(look.Bounds.size.x, Mathf.Max(look.Bounds.size.y, look.Bounds.size.z)));
+                float sc = Scaled(lb.Longest, look);
                 placed.Add((look, Matrix4x4.TRS(lb.Pos - lb.Rot * (sc * look.Bounds.center), lb.Rot, Vector3.one * sc)));
             }
         foreach ((int k, int o) in plan.Panels)
@@ -289,7 +289,7 @@ internal sealed class StoreContents : MonoBehaviour
                 b.Add(k, Matrix4x4.TRS(s.Pos, s.Rot, Vector3.one * (s.Longest / Mathf.Max(0.0001f, k.TemplateLongest))), s.Rot, faces[i]);
                 continue;
             }
-            float sc = s.Longest / Mathf.Max(0.0001f, Mathf.Max(look.Bounds.size.x, Mathf.Max(look.Bounds.size.y, look.Bounds.size.z)));
+            float sc = Scaled(s.Longest, look);
             placed.Add((look, Matrix4x4.TRS(s.Pos - s.Rot * (sc * look.Bounds.center), s.Rot, Vector3.one * sc)));
         }
         foreach (KeyValuePair<Material, PileDisplay.Builder> kv in builders)
@@ -353,6 +353,9 @@ internal sealed class StoreContents : MonoBehaviour
     /// <summary>What is held per item, in stacks (a full stack counts 1).</summary>
     private static Dictionary<string, float> Stock(List<ItemDrop.ItemData> items) =>
         items.GroupBy(it => it.m_dropPrefab.name).ToDictionary(g => g.Key, g => g.Sum(it => (float)it.m_stack / Mathf.Max(1, it.m_shared.m_maxStackSize)));
+
+    /// <summary>The scale that gives the item's longest side this length.</summary>
+    private static float Scaled(float longest, ItemVisual look) => longest / Mathf.Max(0.0001f, Mathf.Max(look.Bounds.size.x, Mathf.Max(look.Bounds.size.y, look.Bounds.size.z)));
 
     private static void Add(Dictionary<Material, List<CombineInstance>> groups, Material mat, Mesh mesh, Matrix4x4 at)
     {
