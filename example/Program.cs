@@ -150,13 +150,13 @@ static class Program
                 return true;
             case "draws":
                 // The mod's own draw calls of the last frame (renderers, the frames themselves, are left out), by the piece
-                // nearest the draw's matrix; a merged mesh sits at its store's matrix, so the centre of what it draws is shown too.
+                // nearest the draw's matrix; a merged mesh sits at its store's matrix, so the centre and size of what it draws are shown too.
                 foreach (var d in Graphics.Drawn.Where(d => d.by != "renderer"))
                 {
                     var at = d.matrices[0].MultiplyPoint3x4(d.mesh.bounds.center);
                     var from = d.matrices[0].GetPosition();
                     int near = Game.World.Where(kv => kv.Value).OrderBy(kv => (kv.Value.transform.position - from).sqrMagnitude).Select(kv => kv.Key).FirstOrDefault();
-                    Say($"{near,3} {d}, {d.mesh.vertexCount} vertices centred at {at}");
+                    Say($"{near,3} {d}, {d.mesh.vertexCount} vertices centred at {at}, size {d.mesh.bounds.size}");
                 }
                 return true;
             case "give":

@@ -138,7 +138,11 @@ namespace Calsato.Storehouse
             if (lm) lm.sharedMesh = Logs;
             // Colliders are refit only when the model is a child host; an object that is itself
             // the model keeps its colliders.
-            if (root != go.transform) Geometry.FitColliders(go, Frame.bounds, go.name);
+            if (root != go.transform)
+            {
+                Geometry.FitColliders(go, Frame.bounds, go.name);
+                Geometry.SolidFrame(go, root, go.name);
+            }
             var lod = root.GetComponent<LODGroup>();
             if (lod) lod.RecalculateBounds();
         }

@@ -153,6 +153,12 @@ internal sealed class StoreContents : MonoBehaviour
         else if (model.Piles != null) Piles(model, items, placed, extra);
         else if (model.Planks.Count > 0) Shelves(model, items, placed);
         else Units(model, items, placed, extra);
+        // The other families grow here by the store's Item size, each copy about its own centre; the units grow as
+        // they are placed.
+        if (model.Forms != null || model.Equip != null || model.Cells != null || model.Piles != null)
+            for (int i = 0; i < placed.Count; i++)
+                placed[i] = (placed[i].Look, placed[i].At * Matrix4x4.Translate(placed[i].Look.Bounds.center)
+                    * Matrix4x4.Scale(Vector3.one * (model.Kind?.ItemSize?.Value ?? 1f)) * Matrix4x4.Translate(-placed[i].Look.Bounds.center));
         copies = placed.Count;
         near = Build(placed, extra, false);
         far = placed.Any(p => p.Look.Far != null) ? Build(placed, extra, true) : near;

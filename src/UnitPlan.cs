@@ -62,13 +62,16 @@ namespace Calsato.Storehouse
                 return idx >= 0 && idx < Model.Units.Count ? idx : -1;
             } ).ToList();
             Out.Assigned = assigned;
+            // Every row's kind counts, so a kind thinned out above is unseen too.
             Out.Unseen = StorageReviewPolicy.UnrepresentedKinds(
-                rowFirst.Select( it => rows[it].Kind ).ToList(), assigned, Model.Units.Count );
+                rowFirst.Select( it => rows[it].Kind ).Concat( rows.Select( r => r.Kind ) ).ToList(), assigned,
+                Model.Heap ? rowFirst.Count : Model.Units.Count );
             var crumbs = new Dictionary<( int, string ), int>();
             var bar = new Dictionary<int, float>();
             int shown = 0;
-            // Rows beyond the unit count are never drawn.
-            for ( int i = 0; i < rowFirst.Count && i < Model.Units.Count; i++ )
+            // Rows beyond the unit count are never drawn, except in a heap, where every row HeapOrder
+            // gave a unit is.
+            for ( int i = 0; i < rowFirst.Count && ( Model.Heap || i < Model.Units.Count ); i++ )
             {
                 var row = rows[rowFirst[i]];
                 int idx = row.Y * w + row.X;

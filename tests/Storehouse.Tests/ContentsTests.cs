@@ -136,6 +136,45 @@ public class ContentsTests
         Assert.Contains("1 more in storage", Game.Hover());
     }
 
+    // A full heap draws every unit, the bottom layer too; the hover counts every stored kind that shows nowhere,
+    // the kinds thinned out before the plan as well.
+    [Fact]
+    public void FullHeapDrawsEveryUnitBottomUpAndTheHoverCountsEveryKindShownNowhere()
+    {
+        Boot.Start();
+        var pallet = Built("metalpallet");
+        Fill("full");
+        var bars = Drawn.Select(d => Geometry.Xform(pallet.transform.worldToLocalMatrix * d.matrices[0], d.mesh.bounds)).ToList();
+        Assert.Equal(6, bars.Count);
+        Assert.Equal(3, bars.Count(b => b.center.y < 0.25f));   // two layers of three bars, the bottom one's at 0.13
+        Assert.Contains("2 stored kinds have no display place", Game.Hover());
+
+        Built("meatrack", 4f);
+        Fill("full");
+        Assert.Contains("26 stored kinds have no display place", Game.Hover());
+    }
+
+    // Item size grows the copies of every family about their own centres, and a change redraws them.
+    [Fact]
+    public void ItemSizeGrowsTheCopiesOfEachFamilyAboutTheirCentres()
+    {
+        Boot.Start();
+        foreach (var (slug, item) in new[] { ("fletcher", "ArrowWood"), ("ossuary", "BoneFragments"), ("armorcoffer", "HelmetBronze"), ("armorstand", "HelmetBronze") })
+        {
+            var store = Built(slug, 0f, 3f);
+            Fill("1 " + item);
+            var was = Place(store, item).Value;
+            var size = Kinds.All.First(k => k.Slug == slug).ItemSize;
+            size.Value = 1.6f;
+            Engine.Frames(2);
+            var now = Place(store, item).Value;
+            Assert.True(Vector3.Distance(was.center, now.center) < 0.01f && Mathf.Abs(now.size.y - 1.6f * was.size.y) < 0.01f, $"{slug}: {was} became {now}");
+            size.Value = 1f;
+            Object.Destroy(store);
+            Engine.Frames(2);
+        }
+    }
+
     // Each family through its own placement, with the place its doc (assets/<slug>_rN/*.json) gives the item, as
     // centre and size (x, y; the docs place everything at z 0): the drawn copies' centre lies there, inside the
     // store's box, with the family's own parts drawn beside them.

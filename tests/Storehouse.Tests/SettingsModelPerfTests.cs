@@ -109,6 +109,15 @@ public class SettingsModelPerfTests
         var glass = row.GetComponentsInChildren<MeshRenderer>(true).Single(r => r.name == "glass0").sharedMaterial;
         Assert.Equal(new Color(0.5f, 0.75f, 1f, 0.5f), glass.GetColor("_Color"));
 
+        // An edited crib keeps the placed crib solid as its frame.
+        var (crib, _) = Game.Build("piece_storehouse_timbercrib", 4, 0);
+        File.AppendAllText(Path.Combine(models, "crib", "Crib.obj"), "# edited\n");
+        Thread.Sleep(300);
+        Engine.Frames(70);
+        var logs = crib.transform.Find("storehouse_crib/logs");
+        Assert.True(logs.GetComponent<MeshCollider>());
+        Assert.Equal("piece", LayerMask.LayerToName(logs.gameObject.layer));
+
         File.WriteAllText(doc, "{ not a doc");
         Thread.Sleep(300);
         Engine.Frames(300);
