@@ -117,8 +117,9 @@ public static class Game
     }
 
     // Places a piece as the player does: the hammer's piece chosen (its ghost, named like the prefab), aimed at
-    // (x, ground, z) turned yaw degrees, judged by the player's UpdatePlacementGhost (so every patch on it runs); a valid
-    // one is built into the world with its ZNetView and ZDO. Returns the piece, or why it was refused.
+    // (x, ground, z), or at the face of a wall piece standing there, turned yaw degrees, judged by the player's
+    // UpdatePlacementGhost (so every patch on it runs); a valid one is built into the world with its ZNetView and ZDO.
+    // Returns the piece, or why it was refused.
     public static (GameObject piece, string refusal) Build(string prefab, float x, float z, float yaw = 0f)
     {
         var player = Player;
@@ -129,7 +130,12 @@ public static class Game
         try
         {
             float y = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)) : 0f;
-            player.AimPlacementAt(new Vector3(x, y, z), yaw);
+            // Inside a placed wall piece (its name says wall) the hammer aims sideways at the wall's front face, half way up;
+            // anywhere else straight down.
+            var wall = World.Values.Where(p => p && Utils.GetPrefabName(p).Contains("wall")).SelectMany(p => p.GetComponentsInChildren<Collider>())
+                .FirstOrDefault(c => !c.isTrigger && c.bounds.min.x <= x && x <= c.bounds.max.x && c.bounds.min.z <= z && z <= c.bounds.max.z);
+            if (wall) player.AimPlacement(new Vector3(x, wall.bounds.center.y, z) + wall.transform.forward * 2f, -wall.transform.forward, yaw);
+            else player.AimPlacementAt(new Vector3(x, y, z), yaw);
             Call(player, "UpdatePlacementGhost", false);
             var status = player.GetPlacementStatus();
             if (status != Player.PlacementStatus.Valid) return (null, status.ToString());
@@ -169,9 +175,12 @@ public static class Game
     {
         if (!InWorld) return;
         foreach (var c in Object.FindObjectsByType<Container>(FindObjectsSortMode.None)) Call(c, "Save");
-        var pkg = new ZPackage();
-        Player.GetInventory().Save(pkg);
-        playerInventory = pkg.GetArray();
+        if (Player)
+        {
+            var pkg = new ZPackage();
+            Player.GetInventory().Save(pkg);
+            playerInventory = pkg.GetArray();
+        }
         foreach (var go in World.Values) if (go) Object.Destroy(go);
         if (Player) Object.Destroy(Player.gameObject);
         Player.m_localPlayer = null;

@@ -53,8 +53,9 @@ public class InventoryGui : MonoBehaviour
 
     private void Update()
     {
-        if (!m_visible || !Player.m_localPlayer) return;
-        UpdateInventory(Player.m_localPlayer);
+        if (!Player.m_localPlayer) return;
+        // Hidden, only the container update runs, with no container open.
+        if (m_visible) UpdateInventory(Player.m_localPlayer);
         UpdateContainer(Player.m_localPlayer);
     }
 

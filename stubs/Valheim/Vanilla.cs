@@ -146,6 +146,34 @@ public static class Vanilla
             // Leafy tops as a part of their own, named as the game's are ("blast..."), above the root.
             if (e.TryGetProperty("greens", out var gr) && gr.GetBoolean())
                 Visual(model, prefab + "_greens", size * 0.8f, new Vector3(0f, size.y * 0.9f, 0f), Shader.Find("Custom/Vegetation"), "blast");
+            var near = model.Find("mesh").GetComponent<MeshRenderer>();
+            // A LODGroup whose last level is lighter: a card across the box's middle, two triangles.
+            if (e.TryGetProperty("far", out var fa) && fa.GetBoolean())
+            {
+                var card = new Mesh { name = prefab + "_far" };
+                card.SetVertices(new List<Vector3> { new(-size.x / 2f, -size.y / 2f, 0f), new(-size.x / 2f, size.y / 2f, 0f), new(size.x / 2f, size.y / 2f, 0f), new(size.x / 2f, -size.y / 2f, 0f) });
+                card.SetTriangles(new List<int> { 0, 1, 2, 0, 2, 3 }, 0);
+                card.RecalculateBounds();
+                var lod1 = Child(model, "lod1");
+                lod1.gameObject.AddComponent<MeshFilter>().sharedMesh = card;
+                var low = lod1.gameObject.AddComponent<MeshRenderer>();
+                low.sharedMaterials = near.sharedMaterials;
+                model.gameObject.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.1f, new Renderer[] { near }), new LOD(0.01f, new Renderer[] { low }) });
+            }
+            // A mesh the game keeps on the GPU only, with a material that enables instancing.
+            if (e.TryGetProperty("instanced", out var ins) && ins.GetBoolean())
+            {
+                near.GetComponent<MeshFilter>().sharedMesh.isReadable = false;
+                near.sharedMaterial.enableInstancing = true;
+            }
+            // Worn on the body (capes): an "attach_skin" child as well, a skinned mesh down the back that the wearer's
+            // bones take over.
+            if (e.TryGetProperty("skin", out var sk) && sk.GetBoolean())
+            {
+                var worn = Child(go.transform, "attach_skin").gameObject.AddComponent<SkinnedMeshRenderer>();
+                worn.sharedMesh = Box(prefab + "_worn", new Vector3(0.5f, 0.9f, 0.04f), new Vector3(0f, 1.15f, -0.18f));
+                worn.sharedMaterials = near.sharedMaterials;
+            }
         }
         if (Str(e, "armorTex") is { } slot)
         {

@@ -207,6 +207,11 @@ public class ContainerTests
         scroll.verticalNormalizedPosition = 0.2f;   // the player scrolls: kept
         Engine.Frames(5);
         Assert.Equal(0.2f, scroll.verticalNormalizedPosition, 3);
+        InventoryGui.instance.Hide();
+        Engine.Frames(2);
+        OpenAt(Game.World[1]);   // reopened: at its items again
+        Engine.Frames(5);
+        Assert.Equal(1f - 143f / 280f, scroll.verticalNormalizedPosition, 3);
 
         Open("trophyhall13x5", 8f);
         InventoryGui.instance.ShiftClick(Game.Give("TrophyBoar", 1));

@@ -206,6 +206,42 @@ public class ContentsTests
         if (beside != null) Assert.NotNull(Place(store, beside));
     }
 
+    // A mannequin wears a cape as the game does, its skinned part rebound to the figure's bones and baked.
+    [Fact]
+    public void MannequinWearsTheCapesSkinnedPart()
+    {
+        Boot.Start();
+        var stand = Built("armorstand");
+        Fill("1 CapeDeerHide");
+        Assert.NotNull(Place(stand, "CapeDeerHide"));
+        Assert.Contains("capes 1/1", Game.Hover());
+    }
+
+    // Beyond Far contents an item with a lighter last LOD draws that; an unreadable mesh is drawn instanced while GPU
+    // instancing is on, one draw per copy while it is off.
+    [Fact]
+    public void FarStoreDrawsTheLastLodAndUnreadableCopiesAreInstancedWhileInstancingIsOn()
+    {
+        Boot.Start();
+        Built("orebin");
+        Fill("1 IronScrap");
+        Built("orebin", 20f, 0f);
+        Fill("1 IronScrap");
+        var scrap = Drawn.Where(d => d.material.name == "IronScrap").OrderBy(d => d.matrices[0].GetPosition().x).ToList();
+        Assert.True(scrap[1].mesh.vertexCount < scrap[0].mesh.vertexCount, $"{scrap[1].mesh.vertexCount} vertices afar");
+
+        Built("arrowtubes", -4f);
+        Fill("2 ArrowIron");
+        int copies = Drawn.Single(d => d.by == "RenderMeshInstanced" && d.material.name == "ArrowIron").count;
+        Settings.Instancing.Value = false;
+        try
+        {
+            Engine.Frames(2);
+            Assert.Equal(copies, Drawn.Count(d => d.by == "RenderMesh" && d.material.name == "ArrowIron"));
+        }
+        finally { Settings.Instancing.Value = true; }
+    }
+
     // The model's own parts follow what is stored: a barrel's liquid stands as high as its stack fills it, and a
     // hide panel takes the colour of the hide it holds.
     [Fact]

@@ -1,3 +1,5 @@
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Calsato.Storehouse.Tests;
@@ -19,5 +21,16 @@ public class PlacementTests
         Assert.Equal(nameof(Player.PlacementStatus.Invalid), why);
 
         Assert.False(Game.Build("piece_storehouse_emergencyshelf_1", 20, 0).piece);
+
+        // On a wall's face it stands, and what it holds rests on its plank (y 0.15 in shelf_anchors.json).
+        Assert.True(Game.Build("woodwall", 30, 0).piece);
+        var (shelf, onWall) = Game.Build("piece_storehouse_emergencyshelf_1", 30, 0);
+        Assert.True(shelf, onWall);
+        Game.Look(shelf);
+        Terminal.Run("devcommands");
+        Terminal.Run("storehouse_fill 1 Wood");
+        Engine.Frames(2);
+        var wood = Graphics.Drawn.Single(d => d.material.name == "Wood");
+        Assert.Equal(0.15f, Geometry.Xform(shelf.transform.worldToLocalMatrix * wood.matrices[0], wood.mesh.bounds).min.y, 1);
     }
 }
