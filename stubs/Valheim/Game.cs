@@ -180,9 +180,9 @@ public static class Game
             var pkg = new ZPackage();
             Player.GetInventory().Save(pkg);
             playerInventory = pkg.GetArray();
+            Object.Destroy(Player.gameObject);
         }
         foreach (var go in World.Values) if (go) Object.Destroy(go);
-        if (Player) Object.Destroy(Player.gameObject);
         Player.m_localPlayer = null;
         InWorld = false;
         Engine.Frames(1);

@@ -22,16 +22,19 @@ public class ContentsTests
     }
 
     // storehouse_fill on the looked-at store (a cheat: devcommands first).
-    private static void Fill(string args)
+    internal static void Fill(string args)
     {
         if (!Terminal.m_cheat) Terminal.Run("devcommands");
         Terminal.Run("storehouse_fill " + args);
         Engine.Frames(2);
     }
 
+    // Where one draw lies, in the store's space.
+    internal static Bounds Local(GameObject store, Graphics.Draw d) => Geometry.Xform(store.transform.worldToLocalMatrix * d.matrices[0], d.mesh.bounds);
+
     // Where the copies of one item (its material) were drawn, in the store's space; null when not drawn.
     private static Bounds? Place(GameObject store, string material) =>
-        Drawn.FirstOrDefault(d => d.material.name == material) is { } d ? Geometry.Xform(store.transform.worldToLocalMatrix * d.matrices[0], d.mesh.bounds) : null;
+        Drawn.FirstOrDefault(d => d.material.name == material) is { } d ? Local(store, d) : null;
 
     // The copies of an item drawn in one stack, counted from the merged mesh's triangles.
     private static int Copies(string item) =>
@@ -144,7 +147,7 @@ public class ContentsTests
         Boot.Start();
         var pallet = Built("metalpallet");
         Fill("full");
-        var bars = Drawn.Select(d => Geometry.Xform(pallet.transform.worldToLocalMatrix * d.matrices[0], d.mesh.bounds)).ToList();
+        var bars = Drawn.Select(d => Local(pallet, d)).ToList();
         Assert.Equal(6, bars.Count);
         Assert.Equal(3, bars.Count(b => b.center.y < 0.25f));   // two layers of three bars, the bottom one's at 0.13
         Assert.Contains("2 stored kinds have no display place", Game.Hover());

@@ -27,10 +27,7 @@ public class PlacementTests
         var (shelf, onWall) = Game.Build("piece_storehouse_emergencyshelf_1", 30, 0);
         Assert.True(shelf, onWall);
         Game.Look(shelf);
-        Terminal.Run("devcommands");
-        Terminal.Run("storehouse_fill 1 Wood");
-        Engine.Frames(2);
-        var wood = Graphics.Drawn.Single(d => d.material.name == "Wood");
-        Assert.Equal(0.15f, Geometry.Xform(shelf.transform.worldToLocalMatrix * wood.matrices[0], wood.mesh.bounds).min.y, 1);
+        ContentsTests.Fill("1 Wood");
+        Assert.Equal(0.15f, ContentsTests.Local(shelf, Graphics.Drawn.Single(d => d.material.name == "Wood")).min.y, 1);
     }
 }
