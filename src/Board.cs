@@ -78,11 +78,10 @@ internal static class Board
 
         foreach (MeshRenderer r in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
-            // Only one built material is kept at a time, and the previous one is destroyed first,
-            // so repeat calls do not pile up copies.
-            if (tex && r.sharedMaterial)
+            // One material is built and kept, so further renderers and repeat calls share it and
+            // do not pile up copies.
+            if (tex && r.sharedMaterial && !mat)
             {
-                if (mat) UnityEngine.Object.Destroy(mat);
                 mat = new Material(r.sharedMaterial) { name = "storehouse_board" };
                 mat.SetTexture("_MainTex", tex);
                 // Bump, normal and metal maps are cleared because they belong to the log's

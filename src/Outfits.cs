@@ -393,14 +393,14 @@ internal static class Outfits
         // comes back in Unseen.
         var dressed = Dress(items.Where(p => !p.Pinned).ToList(), figures, Array.Empty<Slot>());
         var leftover = new List<Piece>();
-        for (var y = 0; y < figures && y < height; y++)
+        for (var y = 0; y < figures; y++)
         {
             foreach (var kv in dressed.Forms[y].OrderBy(e => ColumnOf(e.Key)))
             {
                 var cell = (X: ColumnOf(kv.Key), Y: y);
                 // A pinned piece holding the column makes taken.Add fail, and the form piece goes
-                // with the leftovers.
-                if (cell.X >= 0 && cell.X < width && taken.Add(cell))
+                // with the leftovers, as do the pieces of a form past the grid's height.
+                if (y < height && cell.X >= 0 && cell.X < width && taken.Add(cell))
                 {
                     target[kv.Value.Index] = cell;
                 }

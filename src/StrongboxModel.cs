@@ -159,7 +159,7 @@ namespace Calsato.Storehouse
             else if (meta != null && meta.TryGetValue("snow_hint", out var hintObj) && hintObj is string hint)
             {
                 // e.g. "snow_hint": "snow top sheet, use about y=0.0109 (the box top), scale (1.0285,0.9944,1.029)"
-                var m = Regex.Match(hint, @"use about y=([-0-9.]+), scale \(([-0-9.]+),([-0-9.]+),([-0-9.]+)\)");
+                var m = Regex.Match(hint, @"use about y=([-0-9.]+)[^,]*, scale \(([-0-9.]+),([-0-9.]+),([-0-9.]+)\)");
                 // A hint that doesn't match leaves the plane untouched and logs nothing.
                 if (!m.Success) return;
                 // The invariant culture reads "0.0109" with a decimal point even on a

@@ -350,7 +350,10 @@ namespace Calsato.Storehouse
                 var joined = new List<( string, int )>();
                 var passed = new HashSet<string>();
                 int[] result = Fill( m, types, at, refused, joined, passed, Foresee, out state );
-                if ( state == null || m.Extent == null || state.Split.Count == 0 )
+                // With no shared crate left, a pass that refused or turned down kinds still goes
+                // on below, where they are reported as too wide.
+                if ( state == null || m.Extent == null
+                    || state.Split.Count == 0 && refused.Count == 0 && passed.Count == 0 )
                     return result;
                 var variants = m.Crops != null ? CropVariants( m, types, result ) : null;
                 var stacks = new Dictionary<( int, string ), int>();
@@ -945,7 +948,7 @@ namespace Calsato.Storehouse
                 };
                 var extent = Model.Extent;
                 var model = Model;
-                Extents = new Dictionary<string, Dictionary<string, float?>>( StringComparer.Ordinal );
+                Extents = extent == null ? null : new Dictionary<string, Dictionary<string, float?>>( StringComparer.Ordinal );
                 if ( extent != null )
                     Model.Extent = ( t, u, k, mirrored ) =>
                     {
@@ -958,7 +961,8 @@ namespace Calsato.Storehouse
             }
             /// <summary>
             /// Serves only captured values. Any call not captured throws KeyNotFoundException; rows
-            /// without a drop give null.
+            /// without a drop give null, and a capture made without an extent provider replays
+            /// without one.
             /// </summary>
             public void Replay()
             {
@@ -972,7 +976,7 @@ namespace Calsato.Storehouse
                 Model.Ammo = s => Ammos.TryGetValue( s, out var a ) ? a
                     : throw new KeyNotFoundException( $"ammo of {s}: not in the capture" );
                 var model = Model;
-                Model.Extent = ( t, u, k, mirrored ) => Extents != null
+                Model.Extent = Extents == null ? null : ( t, u, k, mirrored ) => Extents != null
                     && Extents.TryGetValue( t, out var ofT )
                     && ofT.TryGetValue( model.ExtentKey( u, k, mirrored ), out float? m ) ? m
                     : throw new KeyNotFoundException(

@@ -151,6 +151,20 @@ public class ContainerTests
     }
 
     [Fact]
+    public void ArrangeGivesEveryPieceACellWhenTheFormsOutnumberTheGridsHeight()
+    {
+        // Three dressed forms on a grid two high: the third form's pieces go with the leftovers.
+        var items = Enumerable.Range(0, 3).SelectMany(f => new[]
+        {
+            new Outfits.Piece { Index = 2 * f, Prefab = "HelmetBronze", Type = "Helmet", Wearable = true, X = 0, Y = f },
+            new Outfits.Piece { Index = 2 * f + 1, Prefab = "ArmorBronzeChest", Type = "Chest", Wearable = true, X = 2, Y = f },
+        }).ToList();
+        var target = Outfits.Arrange(items, 3, 6, 2);
+        Assert.Equal(6, target.Values.Distinct().Count());
+        Assert.All(target.Values, c => Assert.True(c.Y < 2));
+    }
+
+    [Fact]
     public void CribHoverNamesItsKindsAndTooltipLineFollowsItsSettings()
     {
         Boot.Start();
