@@ -69,18 +69,20 @@ namespace Calsato.Storehouse
             var ends = new List<int>();
             var frame = ObjMesh.Load(files[0], true);
             var logs = ObjMesh.Load(files[1], true, ends);
+            // A failed load destroys the meshes it made, so retries do not pile them up.
+            bool Fail() { if (frame) UnityEngine.Object.Destroy(frame); if (logs) UnityEngine.Object.Destroy(logs); return false; }
             byte[] png;
             // A file still locked by a writer fails this load; since the stamp is not advanced,
             // the next check tries again.
             try { png = File.ReadAllBytes(files[2]); }
-            catch (IOException) { return false; }
-            if (!frame || !logs || png.Length == 0) return false;
+            catch (IOException) { return Fail(); }
+            if (!frame || !logs || png.Length == 0) return Fail();
             if (mat)
             {
                 // One texture is reused across reloads; LoadImage resizes it from the 2x2
                 // placeholder to the PNG's size.
                 if (!tex) tex = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "storehouse_crib_atlas" };
-                if (!tex.LoadImage(png)) return false;
+                if (!tex.LoadImage(png)) return Fail();
                 // Point filtering keeps the atlas texels sharp.
                 tex.filterMode = FilterMode.Point;
                 tex.wrapMode = TextureWrapMode.Repeat;

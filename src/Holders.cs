@@ -22,6 +22,8 @@ internal static class Holders {
 	public static int Add(StoreModel model, Vector3[] contacts, Dictionary<Material, List<CombineInstance>> groups) {
 		if (!model.FrameMat || !model.Frame) return 0;
 		if (!made.TryGetValue(model, out Made a) || a.Version != model.Version || !a.Peg) {
+			// The entry being replaced gives up its own meshes and shade; the wood is the model's.
+			if (a != null) foreach (Object o in new Object[] { a.Peg, a.Collar, a.Dark }) if (o) Object.Destroy(o);
 			Vector2 uv = WoodUv(model.Frame);
 			made[model] = a = new Made { Version = model.Version,
 				Peg = Box("storehouse_peg", uv), Collar = Box("storehouse_collar", uv),

@@ -288,7 +288,10 @@ namespace Calsato.Storehouse
 
                 if (!render) return null;
 
+                // The icon this one replaces is destroyed with its texture.
+                var old = s.Sprite;
                 s.Sprite = Shrink(render, ss, s.Kind.Prefab);
+                Drop(old);
                 s.Missing = missing;
                 s.Db = ObjectDB.instance;
 

@@ -85,6 +85,9 @@ internal static class Json
                 {
                     case 'n': b.Append('\n'); break;
                     case 't': b.Append('\t'); break;
+                    case 'r': b.Append('\r'); break;
+                    case 'b': b.Append('\b'); break;
+                    case 'f': b.Append('\f'); break;
                     // Four hex digits become one UTF-16 unit. i stops on the last digit, and the
                     // loop's i++ steps past it.
                     case 'u': b.Append((char)System.Convert.ToInt32(s.Substring(i + 1, 4), 16)); i += 4; break;

@@ -165,6 +165,7 @@ internal static class MannequinBaker {
 		vanilla = null;
 		posed = -1;
 		cache.Clear();
+		bodies.Clear();
 		if (stamp == DateTime.MinValue) {
 			Plugin.Log.LogWarning("Mannequins: no " + path + "; the stand's own Animator poses the sets, the carved arms stay as carved.");
 			return null;

@@ -70,7 +70,9 @@ namespace Calsato.Storehouse
                 units = doc != null && arrangedPlanks == null ? Anchors.Parse(doc, Piece) : new List<StoreUnit>();
                 crops = doc != null ? Anchors.ParseCrops(doc, out crateFloors, out crateTurns) : null;
                 // These collections are cleared before refilling so a reload does not append to
-                // the previous model's entries.
+                // the previous model's entries; their meshes are destroyed first, as the bands' are.
+                foreach (var m in Bindings.Values.Concat(VesselMeshes.Values).Concat(Panels.Select(p => p.Mesh)).Concat(Liquids.Select(l => l.Mesh)))
+                    if (m) UnityEngine.Object.Destroy(m);
                 Liquids.Clear(); Labels.Clear(); Panels.Clear(); Places.Clear(); VesselMeshes.Clear();
                 Bindings.Clear();
                 // Unity meshes are not freed by dropping the reference, so each one is destroyed
@@ -288,6 +290,7 @@ namespace Calsato.Storehouse
             if (!frameMesh || colors.Length == 0)
             {
                 Fail(files, "no frame in " + files[0]);
+                if (frameMesh) UnityEngine.Object.Destroy(frameMesh);
                 return false;
             }
 
@@ -310,6 +313,7 @@ namespace Calsato.Storehouse
                 if (!tex.LoadImage(colors))
                 {
                     Fail(files, "could not read " + files[1]);
+                    UnityEngine.Object.Destroy(frameMesh);
                     return false;
                 }
 

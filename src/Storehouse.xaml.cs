@@ -387,9 +387,9 @@ internal sealed partial class StoreModel
             for (int i = 0; i < n; i++) Describe(i, classOf != null ? classOf(items[i]) : -1);
 
             piles = m.Stacks ?? new List<List<int>>();
-            // The small margin lets a pile filled exactly to its room still pass the <= test in
-            // Free.
-            rooms = Enumerable.Range(0, piles.Count).Select(p => m.PileRoom(p).inside + 0.001f).ToArray();
+            // Each height carries a small margin, so the room gets one per slot in the pile: a
+            // pile filled exactly to its room still passes the <= test in Free.
+            rooms = Enumerable.Range(0, piles.Count).Select(p => m.PileRoom(p).inside + 0.001f * piles[p].Count).ToArray();
             placesOf = new Dictionary<int, List<int>>();
             for (int k = 0; k < m.Equip.Count; k++)
             {
