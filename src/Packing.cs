@@ -29,7 +29,7 @@ namespace Calsato.Storehouse {
             List<Plank> planks, List<ItemVisual> items, List<int> plankOf, float display) {
             LogRoots();
             // Sized to the items and all null, so an item no board takes stays null.
-            List<Matrix4x4?> list = new List<Matrix4x4?>(new Matrix4x4?[items.Count]);
+            List<Matrix4x4?> poses = new List<Matrix4x4?>(new Matrix4x4?[items.Count]);
 
             // One board at a time, filled from the right end.
             for (int bn = 0; bn < planks.Count; bn++) {
@@ -39,9 +39,9 @@ namespace Calsato.Storehouse {
                     // The board index is clamped, so an index past either end lands on the first
                     // or last board; plankOf must be at least as long as items.
                     if (items[i] != null && Mathf.Clamp(plankOf[i], 0, planks.Count - 1) == bn) {
-                        Orientation o2 = Orient(items[i], pl.ZFront - pl.ZBack, pl.Clear, display);
-                        if (o2 != null) {
-                            picks.Add(new ValueTuple<int, Orientation>(i, o2));
+                        Orientation pose = Orient(items[i], pl.ZFront - pl.ZBack, pl.Clear, display);
+                        if (pose != null) {
+                            picks.Add(new ValueTuple<int, Orientation>(i, pose));
                         }
                     }
                 }
@@ -55,7 +55,7 @@ namespace Calsato.Storehouse {
                         });
                     // Items and gaps: n items need n + 1 gaps of 3 cm. A 1.88 m board with 3 items
                     // leaves 1.88 - 0.12 = 1.76; a row 2.2 wide gives f = 0.8.
-                    float avail = pl.X1 - pl.X0 - 0.03f * (picks.Count + 1);
+                    float avail = pl.X1 - pl.X0 - Gap * (picks.Count + 1);
                     // The floor of 0.2 means a very crowded row can still run past the board's
                     // ends.
                     f = wide > avail && wide > 0f ? Mathf.Max(0.2f, avail / wide) : 1f;
@@ -63,24 +63,24 @@ namespace Calsato.Storehouse {
                             (ValueTuple<int, Orientation> m) => {
                                 return m.Item2.Size.x * f;
                             }) +
-                        0.03f * (picks.Count + 1);
+                        Gap * (picks.Count + 1);
 
                     // A row shorter than the board is centred on it.
                     float right = pl.X1 - Mathf.Max(0f, (pl.X1 - pl.X0 - span) / 2f);
-                    foreach (ValueTuple<int, Orientation> tb in picks) {
-                        int i = tb.Item1;
-                        Orientation o2 = tb.Item2;
-                        Vector3 mn = o2.Min * f;
-                        Vector3 size = o2.Size * f;
-                        float cx = right - 0.03f - size.x / 2f;
+                    foreach (ValueTuple<int, Orientation> pick in picks) {
+                        int i = pick.Item1;
+                        Orientation pose = pick.Item2;
+                        Vector3 mn = pose.Min * f;
+                        Vector3 size = pose.Size * f;
+                        float cx = right - Gap - size.x / 2f;
                         float ly = 0f;
                         float pz;
                         // An upright model that fits the depth stands with its foot on Z, clamped
                         // so its box stays between ZBack and ZFront. Otherwise it goes to the
                         // back, and if it still reaches past the front it is raised to rest on the
                         // lip.
-                        if (!o2.Lean && size.z <= pl.ZFront - pl.ZBack + 1E-4f) {
-                            pz = Mathf.Clamp(pl.Z - o2.Foot * f, pl.ZBack - mn.z,
+                        if (!pose.Lean && size.z <= pl.ZFront - pl.ZBack + 1E-4f) {
+                            pz = Mathf.Clamp(pl.Z - pose.Foot * f, pl.ZBack - mn.z,
                                     pl.ZFront - mn.z - size.z);
                         } else {
                             pz = pl.ZBack - mn.z;
@@ -93,8 +93,8 @@ namespace Calsato.Storehouse {
                         Vector3 pos = new Vector3(
                             (cx - (mn.x + size.x / 2f)), (pl.Y + ly - mn.y),
                             pz);
-                        list[i] = new Matrix4x4?(
-                            Matrix4x4.TRS(pos, o2.Rot,
+                        poses[i] = new Matrix4x4?(
+                            Matrix4x4.TRS(pos, pose.Rot,
                                     items[i].RootScaleV * (display * f)));
                         // The next item's right edge is this item's left edge; the gap between
                         // them comes from cx.
@@ -102,7 +102,7 @@ namespace Calsato.Storehouse {
                     }
                 }
             }
-            return list;
+            return poses;
         }
 
         /// Which board each item is on: the slots are spread over the boards in order, and each
@@ -127,16 +127,16 @@ namespace Calsato.Storehouse {
             if (cache.TryGetValue(key, out Orientation hit)) {
                 return hit;
             }
-            bool Fits(Orientation go) {
+            bool Fits(Orientation pose) {
                 // 0.1 mm of slack, so a model exactly as deep or tall as the space still fits.
-                return go.Size.z <= d + 1E-4f && go.Size.y <= h + 1E-4f;
+                return pose.Size.z <= d + 1E-4f && pose.Size.y <= h + 1E-4f;
             }
 
-            Vector3[] im = item.Points();
+            Vector3[] points = item.Points();
+            Orientation narrowest = null;
             Orientation flat = null;
-            Orientation best = null;
-            float bestSize = float.MaxValue;
-            float bestSide = float.MaxValue;
+            float narrowestWidth = float.MaxValue;
+            float narrowestDev = float.MaxValue;
             int flatTurn = 0;
             List<ValueTuple<int, int, Orientation>> measured =
                     new List<ValueTuple<int, int, Orientation>>();
@@ -148,38 +148,36 @@ namespace Calsato.Storehouse {
                 // Leans are 0, then 10 to 80 in steps of 5: 16 leans over 36 turns, 576 poses per
                 // model. The turn about Y comes first, then the lean about X.
                 for (int lean = 0; lean < 85; lean += lean == 0 ? 10 : 5) {
-                    Quaternion rot = Quaternion.Euler((float)lean, 0f, 0f) *
-                        Quaternion.Euler(0f, (float)turn, 0f);
-                    Vector3 bnd = Vector3.positiveInfinity;
-                    Vector3 bax = Vector3.negativeInfinity;
-                    Vector3[] array = im;
-                    for (int j = 0; j < array.Length; j++) {
+                    Quaternion rot = Quaternion.Euler(lean, 0f, 0f) *
+                        Quaternion.Euler(0f, turn, 0f);
+                    Vector3 boxMin = Vector3.positiveInfinity;
+                    Vector3 boxMax = Vector3.negativeInfinity;
+                    for (int j = 0; j < points.Length; j++) {
                         Vector3 p = rot *
-                            (array[j] * display);
-                        bnd = Vector3.Min(bnd, p);
-                        bax = Vector3.Max(bax, p);
+                            (points[j] * display);
+                        boxMin = Vector3.Min(boxMin, p);
+                        boxMax = Vector3.Max(boxMax, p);
                     }
-                    // The lowest point is always at or below this height, so min and num are set
+                    // The lowest point is always at or below this height, so min and max are set
                     // whenever the model has points.
-                    float flow = bnd.y + (bax.y - bnd.y) * 0.25f;
-                    float min = 3.40282347E+38f;
-                    float num = -3.40282347E+38f;
-                    array = im;
-                    for (int j = 0; j < array.Length; j++) {
+                    float lowQuarterTop = boxMin.y + (boxMax.y - boxMin.y) * 0.25f;
+                    float min = float.MaxValue;
+                    float max = float.MinValue;
+                    for (int j = 0; j < points.Length; j++) {
                         Vector3 e = rot *
-                            (array[j] * display);
-                        if (e.y <= flow) {
+                            (points[j] * display);
+                        if (e.y <= lowQuarterTop) {
                             min = Mathf.Min(min, e.z);
-                            num = Mathf.Max(num, e.z);
+                            max = Mathf.Max(max, e.z);
                         }
                     }
-                    Orientation item2 =
-                            new Orientation {Rot = rot, Min = bnd, Size = bax - bnd, Lean = lean > 0, Foot = (min + num) / 2f};
-                    measured.Add(new ValueTuple<int, int, Orientation>(turn, lean, item2));
+                    Orientation pose =
+                            new Orientation {Rot = rot, Min = boxMin, Size = boxMax - boxMin, Lean = lean > 0, Foot = (min + max) / 2f};
+                    measured.Add(new ValueTuple<int, int, Orientation>(turn, lean, pose));
                     // A new upright pose must be shallower by more than 1e-5, so among near-equal
                     // depths the lowest turn wins.
-                    if (lean == 0 && (best == null || item2.Size.z < best.Size.z - 1E-05f)) {
-                        best = item2;
+                    if (lean == 0 && (flat == null || pose.Size.z < flat.Size.z - 1E-05f)) {
+                        flat = pose;
                         flatTurn = turn;
                     }
                 }
@@ -187,10 +185,10 @@ namespace Calsato.Storehouse {
 
             // The narrowest pose that fits, and among equals the one leaning least and turned
             // closest to the flat one.
-            foreach (ValueTuple<int, int, Orientation> mppB in measured) {
-                int turn = mppB.Item1;
-                int lean = mppB.Item2;
-                Orientation p = mppB.Item3;
+            foreach (ValueTuple<int, int, Orientation> entry in measured) {
+                int turn = entry.Item1;
+                int lean = entry.Item2;
+                Orientation p = entry.Item3;
                 if (Fits(p)) {
                     // Widths are rounded to 0.1 mm so near-equal widths tie and the tie goes to
                     // the smaller deviation.
@@ -198,12 +196,12 @@ namespace Calsato.Storehouse {
                         p.Size.x * 10000f);
                     // A lean costs 1000 per degree and outweighs any turn distance, which wraps at
                     // 180: turns 175 and 5 are 10 apart.
-                    float dev = (float)lean * 1000f +
+                    float dev = lean * 1000f +
                         Mathf.Min(Mathf.Abs(turn - flatTurn), 180 - Mathf.Abs(turn - flatTurn));
-                    if (w < bestSize || (w == bestSize && dev < bestSide)) {
-                        flat = p;
-                        bestSize = w;
-                        bestSide = dev;
+                    if (w < narrowestWidth || (w == narrowestWidth && dev < narrowestDev)) {
+                        narrowest = p;
+                        narrowestWidth = w;
+                        narrowestDev = dev;
                     }
                 }
             }
@@ -212,9 +210,9 @@ namespace Calsato.Storehouse {
             // otherwise the narrowest, or the flat one standing over the front if it is low
             // enough.
             Orientation res =
-                    Fits(best) ? best.Size.x > 0.5f * display && flat !=
-                    null && flat.Size.x < best.Size.x - 0.03f ? flat : best : flat != null
-                    ? flat : best.Size.y <= h + 1E-4f ? best : null;
+                    Fits(flat) ? flat.Size.x > LongTrue * display && narrowest !=
+                    null && narrowest.Size.x < flat.Size.x - Saving ? narrowest : flat : narrowest != null
+                    ? narrowest : flat.Size.y <= h + 1E-4f ? flat : null;
             cache[key] = res;
             return res;
         }
