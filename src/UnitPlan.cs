@@ -54,10 +54,10 @@ namespace Calsato.Storehouse
                 && state.Dividers.Count > 0;
             var assigned = rowFirst.Select( ( item, i ) =>
             {
-                int ii = rows[item].Y * w + rows[item].X;
+                int cell = rows[item].Y * w + rows[item].X;
                 // Grid assignment goes by the row's cell, crate and slot assignment by its
                 // position in rowFirst.
-                int idx = grid != null ? ii >= 0 && ii < grid.Length ? grid[ii] : -1
+                int idx = grid != null ? cell >= 0 && cell < grid.Length ? grid[cell] : -1
                     : crates != null ? crates[i] : i;
                 return idx >= 0 && idx < Model.Units.Count ? idx : -1;
             } ).ToList();
@@ -66,8 +66,8 @@ namespace Calsato.Storehouse
             Out.Unseen = StorageReviewPolicy.UnrepresentedKinds(
                 rowFirst.Select( it => rows[it].Kind ).Concat( rows.Select( r => r.Kind ) ).ToList(), assigned,
                 Model.Heap ? rowFirst.Count : Model.Units.Count );
-            var crumbs = new Dictionary<( int, string ), int>();
-            var bar = new Dictionary<int, float>();
+            var cropStacks = new Dictionary<( int, string ), int>();
+            var fill = new Dictionary<int, float>();
             int shown = 0;
             // Rows beyond the unit count are never drawn, except in a heap, where every row HeapOrder
             // gave a unit is.
@@ -95,8 +95,8 @@ namespace Calsato.Storehouse
                     // 0.125.
                     int div = Model.Units.Count( x => x.Group == unit.Group
                         && ( Model.Places.Count == 0 || x.Kind == unit.Kind ) );
-                    bar.TryGetValue( liq, out float before );
-                    bar[liq] = before + PlanMath.Clamp01( (float)row.Stack
+                    fill.TryGetValue( liq, out float before );
+                    fill[liq] = before + PlanMath.Clamp01( (float)row.Stack
                         / PlanMath.Max( 1, row.Max ) ) / PlanMath.Max( 1, div );
                     // Here the liquid stands in for the copies. The stack counts as shown but
                     // keeps Draw.None.
@@ -113,14 +113,14 @@ namespace Calsato.Storehouse
                     var cropKind = row.Drop ?? "";
                     // A kind listed with no value gets no layout; only a kind that is absent falls
                     // back to "_generic".
-                    string look = Model.Crops.TryGetValue( cropKind, out var lw )
-                        ? lw.HasValue ? cropKind : null
-                        : Model.Crops.TryGetValue( "_generic", out var g0 ) && g0.HasValue ? "_generic" : null;
+                    string look = Model.Crops.TryGetValue( cropKind, out var own )
+                        ? own.HasValue ? cropKind : null
+                        : Model.Crops.TryGetValue( "_generic", out var generic ) && generic.HasValue ? "_generic" : null;
                     // Stacks are counted per group, and per kind only inside a split crate, so K
                     // numbers the stacks of one crop.
                     var gk = ( unit.Group, Out.Split.ContainsKey( u ) ? cropKind : "" );
-                    crumbs.TryGetValue( gk, out int k0 );
-                    crumbs[gk] = k0 + 1;
+                    cropStacks.TryGetValue( gk, out int k0 );
+                    cropStacks[gk] = k0 + 1;
                     // Only the first Value stacks use the crop layout; later ones fall through to
                     // copies.
                     if ( look != null && k0 < Model.Crops[look].Value )
@@ -136,7 +136,7 @@ namespace Calsato.Storehouse
                         continue;
                     }
                 }
-                if ( input.Look( rowFirst[i] ) is not int look2 || unit.Copies == 0 )
+                if ( input.Look( rowFirst[i] ) is not int lookTris || unit.Copies == 0 )
                 {
                     stack.Draw = Draw.Undrawn;
                     continue;
@@ -155,8 +155,8 @@ namespace Calsato.Storehouse
                         : unit.Copies;
                 // The triangle budget limits copies to at least 1. A budget of 3000 with a look of
                 // 1000 allows 3.
-                if ( input.MaxTrisPerStack > 0 && look2 > 0 )
-                    shownN = PlanMath.Min( shownN, PlanMath.Max( 1, input.MaxTrisPerStack / look2 ) );
+                if ( input.MaxTrisPerStack > 0 && lookTris > 0 )
+                    shownN = PlanMath.Min( shownN, PlanMath.Max( 1, input.MaxTrisPerStack / lookTris ) );
                 stack.N = shownN;
                 stack.Bind = Model.Bindings.Contains( u );
             }
@@ -168,7 +168,7 @@ namespace Calsato.Storehouse
             var cover = new Dictionary<int, float>();
             // The liquid matching the group's first item is laid first, so it sits at the bottom.
             // OrderBy keeps the remaining order.
-            foreach ( var kv in bar.OrderBy( kv => Model.Liquids[kv.Key].Item2
+            foreach ( var kv in fill.OrderBy( kv => Model.Liquids[kv.Key].Item2
                 == FirstItemOf( Model.Liquids[kv.Key].Item1 ) ? 0 : 1 ) )
             {
                 var (g, _) = Model.Liquids[kv.Key];
@@ -466,7 +466,7 @@ namespace Calsato.Storehouse
                 .ToDictionary( g => g.Key, g => new Queue<int>( g.Select( x => x.i ) ) );
             var centre = Units.Where( u => u.Group >= 0 ).GroupBy( u => u.Group )
                 .ToDictionary( g => g.Key,
-                    g => g.Aggregate( V3.zero, ( sum, u ) => sum + u.Pos ) / (float)g.Count() );
+                    g => g.Aggregate( V3.zero, ( sum, u ) => sum + u.Pos ) / g.Count() );
             float x0 = centre.Values.Min( c => c.x );
             float x1 = centre.Values.Max( c => c.x );
             float y0 = centre.Values.Min( c => c.y );
@@ -1057,9 +1057,9 @@ namespace Calsato.Storehouse
                 return prefabOrKind;
             if ( apothecary.TryGetValue( prefabOrKind, out var f ) )
                 return f;
-            string at = ammo( prefabOrKind );
-            if ( at != null )
-                return at;
+            string ammoFamily = ammo( prefabOrKind );
+            if ( ammoFamily != null )
+                return ammoFamily;
             if ( prefabOrKind.StartsWith( "Arrow", StringComparison.OrdinalIgnoreCase ) || prefabOrKind == "arrow" )
                 return "arrow";
             if ( prefabOrKind.StartsWith( "Bolt", StringComparison.OrdinalIgnoreCase ) || prefabOrKind == "bolt" )
