@@ -91,7 +91,7 @@ namespace Calsato.Storehouse
                 if (File.Exists(strawObj))
                 {
                     var whole = ObjMesh.Load(strawObj, true, strawEnds, strawIds);
-                    if ((object)whole != null && whole)
+                    if (whole)
                     {
                         // Group k covers the range from strawEnds[k-1] to strawEnds[k], and the
                         // first group starts at 0. With ends [30, 90] the groups are (0,30) and
@@ -135,7 +135,7 @@ namespace Calsato.Storehouse
                             var bound = ObjMesh.Load(Path.Combine(Path.GetDirectoryName(files[2]), file));
                             // The unit index goes through float and is then truncated, so 2.0 and
                             // 2.7 both give 2. A duplicate unit replaces the earlier binding.
-                            if ((object)bound != null && bound) Bindings[(int)Convert.ToSingle(iv)] = bound;
+                            if (bound) Bindings[(int)Convert.ToSingle(iv)] = bound;
                         }
                     }
                 }
@@ -143,11 +143,11 @@ namespace Calsato.Storehouse
                 {
                     foreach (var kv in vmd)
                     {
-                        var mesh = kv.Value as string;
-                        if (mesh != null)
+                        var file = kv.Value as string;
+                        if (file != null)
                         {
-                            var vesselMesh = ObjMesh.Load(Path.Combine(Path.GetDirectoryName(files[2]), mesh));
-                            if ((object)vesselMesh != null && vesselMesh) VesselMeshes[kv.Key] = vesselMesh;
+                            var vesselMesh = ObjMesh.Load(Path.Combine(Path.GetDirectoryName(files[2]), file));
+                            if (vesselMesh) VesselMeshes[kv.Key] = vesselMesh;
                         }
                     }
                 }
@@ -174,7 +174,7 @@ namespace Calsato.Storehouse
                         if (v.TryGetValue("obj", out var fv) && fv is string file)
                         {
                             var panelMesh = ObjMesh.Load(Path.Combine(Path.GetDirectoryName(files[2]), file));
-                            if ((object)panelMesh != null && panelMesh) Panels.Add(new Panel {
+                            if (panelMesh) Panels.Add(new Panel {
                                 Group = (int)Convert.ToSingle(v.TryGetValue("bay", out var iv) ? iv : (v.TryGetValue("compartment", out var mv) ? mv : -1)),
                                 Mesh = Geometry.SmoothNormals(panelMesh)
                             });
@@ -210,7 +210,7 @@ namespace Calsato.Storehouse
                             var liquidMesh = ObjMesh.Load(Path.Combine(Path.GetDirectoryName(files[2]), file));
                             // A liquid needs its mesh, a floor with at least three values and a
                             // top_y. Otherwise it is skipped.
-                            if ((object)liquidMesh != null && liquidMesh && v.TryGetValue("floor", out var fl) && fl is List<object> fpt && fpt.Count >= 3 && v.TryGetValue("top_y", out var tv))
+                            if (liquidMesh && v.TryGetValue("floor", out var fl) && fl is List<object> fpt && fpt.Count >= 3 && v.TryGetValue("top_y", out var tv))
                             {
                                 Liquids.Add(new Liquid {
                                     Group = (int)Convert.ToSingle(v.TryGetValue("compartment", out var cv) ? cv : (v.TryGetValue("bay", out var nv) ? nv : (v.TryGetValue("position", out var pv) ? pv : -1))),

@@ -51,15 +51,15 @@ internal sealed partial class StoreModel {
                 outs = ArmPose.Repose(parts, D(form.Pos), form.Facing, form.Yaw, vanilla, out var how);
                 posed.Add($"figure {i + 1}: {how}");
             } else outs = parts.Select(p => new ArmOut { From = p, P = p.P, N = p.N }).ToList();
-            var v = new List<Vector3>(); var n2 = new List<Vector3>(); var u = new List<Vector2>();
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var u = new List<Vector2>();
             foreach (var part in outs) {
                 var t = uv[part.From];
-                for (var s2 = 0; s2 + 2 < part.P.Length; s2 += 3) {
+                for (var f = 0; f + 2 < part.P.Length; f += 3) {
                     // A flipped part swaps its second and third corners so the faces keep pointing
                     // outward.
-                    foreach (var w in part.Flip ? new[] { s2, s2 + 2, s2 + 1 } : new[] { s2, s2 + 1, s2 + 2 }) {
+                    foreach (var w in part.Flip ? new[] { f, f + 2, f + 1 } : new[] { f, f + 1, f + 2 }) {
                         v.Add(new Vector3((float)part.P[w].x, (float)part.P[w].y, (float)part.P[w].z));
-                        n2.Add(new Vector3((float)part.N[w].x, (float)part.N[w].y, (float)part.N[w].z));
+                        n.Add(new Vector3((float)part.N[w].x, (float)part.N[w].y, (float)part.N[w].z));
                         u.Add(t[w]);
                     }
                 }
@@ -67,7 +67,7 @@ internal sealed partial class StoreModel {
             var mesh = new Mesh { name = "storehouse_" + Key + "_arms" };
             // 16-bit indices stop at 65535.
             if (v.Count > 65000) mesh.indexFormat = IndexFormat.UInt32;
-            mesh.SetVertices(v); mesh.SetNormals(n2); mesh.SetUVs(0, u);
+            mesh.SetVertices(v); mesh.SetNormals(n); mesh.SetUVs(0, u);
             // Vertices are never shared, so the triangle list is just 0, 1, 2 and onward.
             mesh.SetTriangles(Enumerable.Range(0, v.Count).ToArray(), 0);
             mesh.RecalculateTangents();
@@ -142,15 +142,15 @@ internal sealed partial class StoreModel {
             // this object's own vertices, welded across its face corners
             var index = new Dictionary<Vector3Int, int>();
             var origin = new List<Vector3>();
-            var height = new List<float>();
-            var obj = new int[objHi - objLo];
+            var shortest = new List<float>();
+            var welded = new int[objHi - objLo];
             for (var t = objLo; t < objHi; t++) {
                 var q = v[tris[t]];
                 // Welds corners closer than about 0.1 mm so faces that share a corner move
                 // together.
                 var key = Vector3Int.RoundToInt(q * 10000f);
-                if (!index.TryGetValue(key, out var o)) { index[key] = o = origin.Count; origin.Add(q); height.Add(float.MaxValue); }
-                obj[t - objLo] = o;
+                if (!index.TryGetValue(key, out var o)) { index[key] = o = origin.Count; origin.Add(q); shortest.Add(float.MaxValue); }
+                welded[t - objLo] = o;
             }
             // Objects under 16 welded vertices are left in the frame untouched.
             if (origin.Count < 16) continue;
@@ -158,13 +158,13 @@ internal sealed partial class StoreModel {
             total += origin.Count;
             for (var t = objLo; t < objHi; t++) used.Add(tris[t]);
             var edges = new Dictionary<(int, int), int>();
-            for (var f = 0; f + 2 < obj.Length; f += 3) for (var k = 0; k < 3; k++) {
-                var i = obj[f + k]; var j = obj[f + (k + 1) % 3];
+            for (var f = 0; f + 2 < welded.Length; f += 3) for (var k = 0; k < 3; k++) {
+                var i = welded[f + k]; var j = welded[f + (k + 1) % 3];
                 var edge = i < j ? (i, j) : (j, i);
                 edges[edge] = edges.TryGetValue(edge, out var c) ? c + 1 : 1;
                 var l = Vector3.Distance(origin[i], origin[j]);
                 // Keeps each vertex's shortest edge, which bounds its sideways shift below.
-                height[i] = Mathf.Min(height[i], l); height[j] = Mathf.Min(height[j], l);
+                shortest[i] = Mathf.Min(shortest[i], l); shortest[j] = Mathf.Min(shortest[j], l);
             }
             // vertices on an edge used by one face only are the rim and stay where they are
             var rim = new HashSet<int>();
@@ -184,22 +184,22 @@ internal sealed partial class StoreModel {
                     drawn[o].y = Mathf.Clamp(q.y + rise, q.y - 0.018f, top);
                     // 20% of the shortest adjoining edge keeps neighbouring vertices from crossing
                     // over one another.
-                    var shift = 0.2f * height[o];
+                    var shift = 0.2f * shortest[o];
                     drawn[o].x += shift * Noise(q.x, q.z, 0.05f, seed, 2);
                     drawn[o].z += shift * Noise(q.x, q.z, 0.05f, seed, 3);
                     moved++;
                 }
             }
-            var surface = new Vector3[obj.Length];
+            var surface = new Vector3[welded.Length];
             var centre = origin.Aggregate(Vector3.zero, (acc, q) => acc + q) / origin.Count;
-            for (var e = 0; e + 2 < obj.Length; e += 3) {
-                var at = open ? (drawn[obj[e]] + drawn[obj[e + 1]] + drawn[obj[e + 2]]) / 3f : centre;
+            for (var e = 0; e + 2 < welded.Length; e += 3) {
+                var at = open ? (drawn[welded[e]] + drawn[welded[e + 1]] + drawn[welded[e + 2]]) / 3f : centre;
                 var shade = 0.7f * Noise(at.x, at.z, 0.12f, seed, 4) + 0.3f * Jitter.Degrees(at, seed + (open ? e : groups), 1f);
                 // Shade above 0.3 goes to submesh 2, above -0.05 to submesh 1, otherwise to
                 // submesh 0.
                 var band = shade > 0.3f ? 2 : shade > -0.05f ? 1 : 0;
                 for (var g = 0; g < 3; g++) {
-                    surface[e + g] = drawn[obj[e + g]];
+                    surface[e + g] = drawn[welded[e + g]];
                     group[band].Add(outVerts.Count);
                     outVerts.Add(surface[e + g]);
                     outUv.Add(uv.Length > tris[objLo + e + g] ? uv[tris[objLo + e + g]] : Vector2.zero);
@@ -209,31 +209,31 @@ internal sealed partial class StoreModel {
             StrawSurface[objName] = surface;
         }
         if (groups == 0) return null;
-        var smooth = new Mesh { name = "storehouse_" + Key + "_straw" };
-        if (outVerts.Count > 65000) smooth.indexFormat = IndexFormat.UInt32;
-        smooth.SetVertices(outVerts);
-        smooth.SetUVs(0, outUv);
-        smooth.subMeshCount = 3;
-        for (var s = 0; s < 3; s++) smooth.SetTriangles(group[s], s);
+        var roughened = new Mesh { name = "storehouse_" + Key + "_straw" };
+        if (outVerts.Count > 65000) roughened.indexFormat = IndexFormat.UInt32;
+        roughened.SetVertices(outVerts);
+        roughened.SetUVs(0, outUv);
+        roughened.subMeshCount = 3;
+        for (var s = 0; s < 3; s++) roughened.SetTriangles(group[s], s);
         // Every triangle has its own three vertices, so the normals come out flat per face.
-        smooth.RecalculateNormals();
-        smooth.RecalculateTangents();
-        smooth.RecalculateBounds();
+        roughened.RecalculateNormals();
+        roughened.RecalculateTangents();
+        roughened.RecalculateBounds();
         strawUv = Rect.MinMaxRect(outUv.Min(t => t.x), outUv.Min(t => t.y), outUv.Max(t => t.x), outUv.Max(t => t.y));
         Plugin.Log.LogInfo($"{Title}: straw roughened ({moved} of {total} vertices moved, {groups} object(s), {outVerts.Count / 3} triangles in three shades " +
             $"{group[0].Count / 3}/{group[1].Count / 3}/{group[2].Count / 3}), a part of its own, never solid.");
-        return smooth;
+        return roughened;
     }
 
     private static List<Form> OrderForms(List<Form> forms, string obj) {
         // Forms must not be empty, since Min throws on an empty list.
-        var z = forms.Min(f => f.Pos.z);
+        var near = forms.Min(f => f.Pos.z);
         var far = forms.Max(f => f.Pos.z);
-        var mid = (z + far) / 2;
-        var open = !(far - z > 0.05f) && !forms.All(f => f.Front != 0) ? OpenSide(obj, mid) : 0;
+        var mid = (near + far) / 2;
+        var open = !(far - near > 0.05f) && !forms.All(f => f.Front != 0) ? OpenSide(obj, mid) : 0;
         // An explicit Front wins. Figures spread over more than 5 cm in z face away from the
         // middle. Otherwise all take the open side of the frame.
-        foreach (var f in forms) f.Facing = f.Front != 0 ? f.Front : far - z > 0.05f ? (f.Pos.z > mid ? 1 : -1) : open;
+        foreach (var f in forms) f.Facing = f.Front != 0 ? f.Front : far - near > 0.05f ? (f.Pos.z > mid ? 1 : -1) : open;
         var faced = forms.Any(f => f.Facing > 0) ? 1 : -1;
         foreach (var f in forms) f.Back = f.Facing != faced;
         return forms.Where(f => !f.Back).Concat(forms.Where(f => f.Back)).Select((f, i) => (f, i))

@@ -257,12 +257,12 @@ namespace Calsato.Storehouse
         {
             // The unturned size goes to Excess for every candidate. The first fitting turn in
             // Turns order wins, and turns with no size are skipped.
-            var every = size(it, Quaternion.identity);
+            var unturned = size(it, Quaternion.identity);
             foreach (var q in Turns(p.Rot, it.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield))
             {
                 var s = size(it, q);
                 if (s == null) continue;
-                if (Excess(p, s.Value, every, q) <= 0)
+                if (Excess(p, s.Value, unturned, q) <= 0)
                     return q;
             }
             return null;

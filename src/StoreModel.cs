@@ -125,7 +125,7 @@ internal sealed partial class StoreModel
             return null;
         StoreUnit u = Units[unit];
         float v = Kind?.ItemSize?.Value ?? 1f;
-        float r0 = float.MaxValue;
+        float least = float.MaxValue;
         (string, int, int, bool, float) key = (prefab, k >= 0 ? -1 - u.Group : unit, k, mirrored, Display && k < 0 ? Settings.DisplaySize.Value : v);
         // A cached null counts as known and is returned without recomputing.
         if (extents.TryGetValue(key, out float? known))
@@ -149,16 +149,16 @@ internal sealed partial class StoreModel
             float sc = (l.Scale ?? l.Longest / Mathf.Max(0.0001f, Mathf.Max(sz.x, Mathf.Max(sz.y, sz.z)))) * v;
             Quaternion trim = crateTurns is not null && u.Group >= 0 && u.Group < crateTurns.Count ? crateTurns[u.Group] : Quaternion.identity;
             foreach ((Vector3 _, Quaternion R) in l.Stacks[k])
-                r0 = Mathf.Min(r0, Geometry.Xform(Matrix4x4.TRS(Vector3.zero, trim * (mirrored ? new Quaternion(R.x, -R.y, -R.z, R.w) : R), Vector3.one * sc), b0).extents.x);
+                least = Mathf.Min(least, Geometry.Xform(Matrix4x4.TRS(Vector3.zero, trim * (mirrored ? new Quaternion(R.x, -R.y, -R.z, R.w) : R), Vector3.one * sc), b0).extents.x);
         }
         else
         {
             ItemVisual? demo = u.Demo is null ? null : ItemVisual.Get(u.Demo);
             foreach (StoreCopy c in u.Copies)
-                r0 = Mathf.Min(r0, Geometry.Xform(Place(u, c, vis, demo, Display, v), vis.Bounds).extents.x);
+                least = Mathf.Min(least, Geometry.Xform(Place(u, c, vis, demo, Display, v), vis.Bounds).extents.x);
         }
-        // With no stacks or no copies r0 stays at MaxValue, and null is cached.
-        extents[key] = r0 < float.MaxValue ? r0 : null;
+        // With no stacks or no copies least stays at MaxValue, and null is cached.
+        extents[key] = least < float.MaxValue ? least : null;
         return extents[key];
     }
     /// <summary>
@@ -232,7 +232,7 @@ internal sealed partial class StoreModel
         // the mesh; a Z span of 0.45 gives a scale of 0.5.
         Quaternion top = Quaternion.LookRotation(Vector3.up, Vector3.right);
         foreach (UnitPlan.Divider p in state.Dividers)
-            Dividers.Add(Matrix4x4.TRS(new Vector3(p.X, (p.Y0 + p.Y1) / 2, (p.Z0 + p.Z1) / 2), top, new Vector3((p.Z1 - p.Z0) / 0.9f, p.Thick, (p.Y1 - p.Y0) / 0.22f)));
+            Dividers.Add(Matrix4x4.TRS(new Vector3(p.X, (p.Y0 + p.Y1) / 2, (p.Z0 + p.Z1) / 2), top, new Vector3((p.Z1 - p.Z0) / Board.PlankLength, p.Thick, (p.Y1 - p.Y0) / Board.PlankWidth)));
         SplitSide.Clear();
         foreach (KeyValuePair<int, PlanSplit> sp in state.Split)
             SplitSide[sp.Key] = sp.Value;
@@ -343,7 +343,7 @@ internal sealed partial class StoreModel
             string obj = Pick("*.obj", n => (Piece is null || n.Contains(Piece)) && !n.EndsWith("_bands.obj", StringComparison.Ordinal) && n != "Straw.obj");
             string png = Pick("*.png", n => n.ToLowerInvariant().Contains("atlas"));  // only atlas files count
             // The layouts file is used only when no other JSON is present.
-            string json = Pick("*.json", n => !n.Contains("_layouts") && !n.Contains("_display") && n != "pose_table.json") ?? Pick("*_layouts.json", n => true);
+            string json = Pick("*.json", n => !n.Contains("_layouts") && !n.Contains("_display") && n != PoseTable.File) ?? Pick("*_layouts.json", n => true);
             if (obj is not null && png is not null && json is not null)
             {
                 if (loggedRound != folder)  // logged once per folder
