@@ -117,7 +117,7 @@ internal sealed partial class StoreModel
     /// <summary>
     /// The shield kit may shrink items to 5%; every other model only to half size.
     /// </summary>
-    internal float Floor => AnySize ? 0.05f : 0.5f;
+    internal float Floor => AnySize ? 0.05f : MinScale;
 
     /// <summary>
     /// The class name is used when classes exist and the place has one; otherwise the place's own
@@ -129,7 +129,7 @@ internal sealed partial class StoreModel
     /// The biggest fit factor a place will say yes to, by binary search
     /// between <c>floor</c> and 1; zero when even <c>floor</c> does not fit.
     /// </summary>
-    public static float MaxScale (EquipPlace p, ItemDrop.ItemData it, Func<ItemDrop.ItemData, Quaternion, Vector3?> size, float floor = 0.5f)
+    public static float MaxScale (EquipPlace p, ItemDrop.ItemData it, Func<ItemDrop.ItemData, Quaternion, Vector3?> size, float floor = MinScale)
     {
         bool fail (float s) => EquipFit.Decide (p, it.m_shared.m_name, size (it, p.Rot), !p.Rotatable, 0f, s, Quaternion.identity, _ => {}) == null;
         float lo = floor;

@@ -11,51 +11,51 @@ internal sealed partial class StoreModel {
         // and only the rest are run again; where the new item may take a featured slot, or nothing
         // was kept to read from, the whole grid is worked out anew.
         public Placement With(ItemDrop.ItemData item, int klass, bool keep = false) {
-            Placement two = new Placement(this, item, klass);
+            Placement next = new Placement(this, item, klass);
             int i = items.Count;
-            int w = -1, fx = 0;
+            int w = -1, featured = 0;
             for (int k = 0; k < m.Equip.Count; k++)
-                if (m.Equip[k].Featured) { w = k; fx++; }
+                if (m.Equip[k].Featured) { w = k; featured++; }
             int j = -1;
             // With two or more featured slots, one new item can change the pick in each of them,
             // so only the full run below handles that.
-            if (before != null && fx <= 1) {
+            if (before != null && featured <= 1) {
                 // A new item that would take the featured slot forces a full run, because the
                 // featured pick happens before the steps and the item it displaces would join
                 // them.
-                if (w >= 0 && two.Allowed(w, i) && two.Fit(w, i).HasValue && (owner[w] < 0 || two.Ahead(w, i, owner[w]))) {
-                    two.Run(keep);
-                    return two;
+                if (w >= 0 && next.Allowed(w, i) && next.Fit(w, i).HasValue && (owner[w] < 0 || next.Ahead(w, i, owner[w]))) {
+                    next.Run(keep);
+                    return next;
                 }
                 // j is the first step that Run would order after the new item. For example, with
                 // step tiers 5, 3, 3 and a tier-3 item whose order is above both, j is 3 and only
                 // the new item is run.
-                while (++j < steps.Count && !two.After(steps[j], i)) { }
-                State place = j < steps.Count ? before[j] : Now();
-                two.Restore(place);
-                two.steps = new List<int>(steps.Count + 1);
-                two.steps.AddRange(steps.Take(j));
-                two.steps.Add(i);
-                two.steps.AddRange(steps.Skip(j));
+                while (++j < steps.Count && !next.After(steps[j], i)) { }
+                State start = j < steps.Count ? before[j] : Now();
+                next.Restore(start);
+                next.steps = new List<int>(steps.Count + 1);
+                next.steps.AddRange(steps.Take(j));
+                next.steps.Add(i);
+                next.steps.AddRange(steps.Skip(j));
                 // The snapshots before j still hold, since those steps are unchanged. Their Result
                 // arrays are one shorter than the new item list, which Restore and Same pad with
                 // -1.
-                two.before = keep ? new List<State>(before.Take(j)) : null;
-                for (int k = j; k < two.steps.Count; k++) {
-                    two.before?.Add(two.Snap());
+                next.before = keep ? new List<State>(before.Take(j)) : null;
+                for (int k = j; k < next.steps.Count; k++) {
+                    next.before?.Add(next.Snap());
                     // the new item could not be placed and nothing moved: the rest stays as it was
-                    if (!two.Augment(two.steps[k], new HashSet<int>()) && k == j && two.Same(place)) {
-                        two.Restore(Now());
+                    if (!next.Augment(next.steps[k], new HashSet<int>()) && k == j && next.Same(start)) {
+                        next.Restore(Now());
                         // The stored States are never written after creation and Restore clones
                         // them, so both placements can hold the same objects.
-                        two.before?.AddRange(before.Skip(j));
+                        next.before?.AddRange(before.Skip(j));
                         break;
                     }
                 }
-                return two;
+                return next;
             }
-            two.Run(keep);
-            return two;
+            next.Run(keep);
+            return next;
         }
         /// <summary>
         /// Now shares the live arrays. It is only passed to Restore and Same, which never write
@@ -164,7 +164,6 @@ internal sealed partial class StoreModel {
 
         public int[] Final(out Quaternion[] turns, out float[] scales, List<string> notes = null) {
             if (shown < 0) Smaller();
-            var own = (int[])owner.Clone();
             var slot = (int[])result.Clone();
             turns = new Quaternion[items.Count];
             var scale = Enumerable.Repeat(1f, items.Count).ToArray();
@@ -188,7 +187,7 @@ internal sealed partial class StoreModel {
                     if (held.Count > 1 && held.Count <= 7) {   // more than one, and few enough to try every order
                         var others = Enumerable.Range(0, Equip.Count)   // the rest already placed, with a model
                             .Where(o => !bays.Contains(o) && owner[o] >= 0 && (bool)items[owner[o]].m_dropPrefab).ToList();
-                        var size1 = held.Select(i => { var s = size(items[i], Quaternion.identity) ?? Vector3.zero; return Mathf.Max(s.x, Mathf.Max(s.y, s.z)); }).ToArray();
+                        var longest = held.Select(i => { var s = size(items[i], Quaternion.identity) ?? Vector3.zero; return Mathf.Max(s.x, Mathf.Max(s.y, s.z)); }).ToArray();
                         var pick = new int[held.Count];   // pick[n] = which of `held` goes in bays[n]
                         var used = new bool[held.Count];
                         int[] best = null; int bestInv = int.MaxValue; float bestFront = float.MaxValue;
@@ -229,7 +228,7 @@ internal sealed partial class StoreModel {
                                 int inv2 = 0;
                                 // held is smallest first, so the nearest-first order scores 0.
                                 // Each earlier bay holding a larger item adds one.
-                                for (int p = 0; p < n; p++) if (size1[pick[p]] > size1[h]) inv2++;
+                                for (int p = 0; p < n; p++) if (longest[pick[p]] > longest[h]) inv2++;
                                 var least2 = least;
                                 var total2 = total;
                                 if (byVis && n > 0 && Table.Seen(Equip[bays[n - 1]].Unit, name[held[pick[n - 1]]],
@@ -240,7 +239,7 @@ internal sealed partial class StoreModel {
                                 used[h] = true; pick[n] = h;
                                 // The depth term is weighted by size. An item of size 0.5 at pivot
                                 // depth 0.3, with back at 0.1, adds 0.1.
-                                Solve(n + 1, inv + inv2, front + size1[h] * (row.Pivot.z - back), least2, total2);
+                                Solve(n + 1, inv + inv2, front + longest[h] * (row.Pivot.z - back), least2, total2);
                                 used[h] = false;
                             }
                         }
@@ -248,15 +247,14 @@ internal sealed partial class StoreModel {
                         if (best != null) {
                             // When no order passes every crossing test, best stays null and the
                             // bays keep what they had.
-                            foreach (var i in bays) own[i] = -1;
-                            for (int n = 0; n < held.Count; n++) { own[bays[n]] = held[best[n]]; slot[held[best[n]]] = bays[n]; }
+                            for (int n = 0; n < held.Count; n++) { slot[held[best[n]]] = bays[n]; }
                         }
                     }
                 }
             }
 
             // what the smaller pass placed, at its own scale and turn
-            foreach (var (i, w, rate, pose) in smaller) { own[w] = i; slot[i] = w; }
+            foreach (var (i, w, rate, pose) in smaller) { slot[i] = w; }
             // Each item is at most once in smaller, because Smaller stops at its first slot.
             var grown = smaller.ToDictionary(x => x.Item1, x => x);
 

@@ -323,8 +323,8 @@ internal sealed partial class StoreModel
                         t.seen[(Convert.ToInt32(e[0], CultureInfo.InvariantCulture), e[1] as string,
                             Convert.ToInt32(e[2], CultureInfo.InvariantCulture), e[3] as string)]
                             = (ToFloat(e[4]), ToFloat(e[5]));
-                if (root.TryGetValue("conflicts", out var c) && c is List<object> cs2)
-                    foreach (var e in cs2.OfType<List<object>>())
+                if (root.TryGetValue("conflicts", out var c) && c is List<object> conflicts)
+                    foreach (var e in conflicts.OfType<List<object>>())
                         t.crossing.Add((Convert.ToInt32(e[0], CultureInfo.InvariantCulture), e[1] as string,
                             Convert.ToInt32(e[2], CultureInfo.InvariantCulture), e[3] as string));
                 t.Count = t.rows.Count;
