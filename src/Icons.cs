@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.Rendering;
-using PRender = Jotunn.Managers.RenderManager;
 
 namespace Calsato.Storehouse
 {
@@ -101,9 +100,9 @@ namespace Calsato.Storehouse
             // work from that copy and a third instance finds nothing stale.
             AppDomain.CurrentDomain.SetData(Handover, null);    // taken (or gone stale)
 
-            if (!handed.TryGetValue(s.Prefab.name, out var lots)) return null;
+            if (!handed.TryGetValue(s.Prefab.name, out var entry)) return null;
 
-            var sprite = lots[0] as Sprite;
+            var sprite = entry[0] as Sprite;
             // The 'as' cast gives null for a wrong type, and Unity's bool operator is false for an
             // object that was already destroyed; both cases are rejected.
             if (sprite == null || !sprite) return null;
@@ -114,8 +113,8 @@ namespace Calsato.Storehouse
 
             // An icon the previous instance flagged as missing item models is not reused; it is
             // dropped and rendered again here.
-            if (lots[1] as string != Content(s) ||
-                (lots[2] is bool stale && stale)) { Drop(sprite); return null; }
+            if (entry[1] as string != Content(s) ||
+                (entry[2] is bool stale && stale)) { Drop(sprite); return null; }
 
             s.Sprite = sprite;
             s.Missing = false;
@@ -131,8 +130,8 @@ namespace Calsato.Storehouse
         static void DropLeftovers()
         {
             if (handed == null) return;
-            foreach (var lots in handed.Values)
-                if (lots[0] is Sprite sprite) Drop(sprite);
+            foreach (var entry in handed.Values)
+                if (entry[0] is Sprite sprite) Drop(sprite);
             handed.Clear();
         }
 
@@ -279,7 +278,7 @@ namespace Calsato.Storehouse
                 // size of 128 gives 4 (a 512 render), 200 gives 2 (400), and 512 or more gives 1
                 // (no shrink).
                 var ss = Mathf.Clamp(MaxRender / size, 1, Supersample);
-                var render = PRender.Instance.Render(new PRender.RenderRequest(showcase)
+                var render = RenderManager.Instance.Render(new RenderManager.RenderRequest(showcase)
                 {
                     Rotation = View,
                     Width = size * ss,
@@ -437,7 +436,7 @@ namespace Calsato.Storehouse
             {
                 if (!Headless)
                 {
-                    var sprite = PRender.Instance.Render(new PRender.RenderRequest(go)
+                    var sprite = RenderManager.Instance.Render(new RenderManager.RenderRequest(go)
                     {
                         Rotation = View,
                         Width = Size(),

@@ -190,7 +190,7 @@ internal static class Settings
     }
 
     /// <summary>
-    /// Same scheme as MigrateRows, but it compares name sets through kf, so order, spacing, letter
+    /// Same scheme as MigrateRows, but it compares name sets through NameSet, so order, spacing, letter
     /// case and repeats never count as an edit.
     /// </summary>
     private static void MigrateAccepts(Kind k)
@@ -199,19 +199,19 @@ internal static class Settings
         var seenDefault = Seen(k, "Accepts");
         var before = seenDefault.Value;
         seenDefault.Value = k.DefaultAccepts;
-        var have = kf(k.Accepts.Value);
-        var want = kf(k.DefaultAccepts);
+        var have = NameSet(k.Accepts.Value);
+        var want = NameSet(k.DefaultAccepts);
         if (have.SetEquals(want)) return;
         // An empty record means the defaults file never held one, since Seen binds an empty
         // default. A recorded baseline equal to the current default means the difference is the
         // user's own.
-        if (before.Length > 0 && kf(before).SetEquals(want)) return;
+        if (before.Length > 0 && NameSet(before).SetEquals(want)) return;
         // With a record, only that record counts as an old default. Without one, every list in
         // PastAccepts and TestAccepts for the section does.
         var olds = before.Length > 0
             ? new[] { before }
             : (PastAccepts.TryGetValue(k.Section, out var past) ? past : Array.Empty<string>()).Concat(TestAccepts.TryGetValue(k.Section, out var test) ? test : Array.Empty<string>()).ToArray();
-        if (olds.Any(v => kf(v).SetEquals(have)))
+        if (olds.Any(v => NameSet(v).SetEquals(have)))
         {
             k.Accepts.Value = k.DefaultAccepts;
             Plugin.Log.LogInfo($"Storehouse: {k.Title} Accepts updated to the 0.8.8 default.");
@@ -220,7 +220,7 @@ internal static class Settings
         // The user added names to an old default, and the new default already holds all of them,
         // so replacing loses nothing. Example: old Coins,Amber, value Coins,Amber,Ruby and default
         // Coins,Amber,Ruby,AmberPearl gives the default.
-        if (olds.Any(v => kf(v).IsSubsetOf(have)) && have.IsSubsetOf(want))
+        if (olds.Any(v => NameSet(v).IsSubsetOf(have)) && have.IsSubsetOf(want))
         {
             k.Accepts.Value = k.DefaultAccepts;
             Plugin.Log.LogInfo($"Storehouse: {k.Title} Accepts updated to the 0.8.8 default, which keeps every name added to it.");
@@ -486,6 +486,6 @@ internal static class Settings
     /// Builds a case-insensitive name set with spaces and empty parts dropped, so " Coins,
     /// coins,,Amber" gives Coins and Amber.
     /// </summary>
-    internal static HashSet<string> kf(string v)
+    internal static HashSet<string> NameSet(string v)
         => new((v ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0), StringComparer.OrdinalIgnoreCase);
 }
