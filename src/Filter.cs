@@ -14,7 +14,7 @@ namespace Calsato.Storehouse
             { "bunker", "bunkeropen", "orebin", "jeweller" };
         // Where every member of a family takes an item, the tooltip names
         // the family rather than listing each member.
-        static readonly (string[] slugs, string all, string some)[] FamilyTable =
+        static readonly (string[] slugs, string name, string spoken)[] FamilyTable =
         {
             (new[] { "trophyhall13x5", "trophyhall10x7" },
                 "all Trophy Halls", "the tall and wide Trophy Halls"),
@@ -219,17 +219,17 @@ namespace Calsato.Storehouse
         public static Filter For(Inventory inv) => inv == null ? null : Kinds.ByToken(inv.GetName())?.Filter;
 
         // A related family named as one when every member of it fits it.
-        static List<(string Slug, string Spoken)> Homes(ItemDrop.ItemData item)
+        static List<(string Name, string Spoken)> Homes(ItemDrop.ItemData item)
         {
             var homes = Kinds.All.Where(k => Kinds.Buildable(k) && k.Filter?.Allows(item) == true).ToList();
             var buildableSlugs = new HashSet<string>(homes.Where(k => k.Slug != null).Select(k => k.Slug), StringComparer.Ordinal);
-            var lines = new List<(string Slug, string Spoken)>();
+            var lines = new List<(string Name, string Spoken)>();
             var said = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var (slugs, all, some) in FamilyTable)
+            foreach (var (slugs, name, spoken) in FamilyTable)
             {
                 var inFamily = slugs.Where(sl => Kinds.All.Any(k => k.Slug == sl && Kinds.Buildable(k))).ToList();
                 if (inFamily.Count >= 2 && inFamily.All(buildableSlugs.Contains))
-                { lines.Add((all, some)); said.UnionWith(inFamily); }
+                { lines.Add((name, spoken)); said.UnionWith(inFamily); }
             }
             foreach (var name in homes.Where(k => k.Slug == null || !said.Contains(k.Slug)).Select(k => k.Spoken)
                                       .Distinct(StringComparer.Ordinal).OrderBy(n => n, StringComparer.Ordinal))
@@ -245,13 +245,13 @@ namespace Calsato.Storehouse
             switch (Settings.TooltipStyle?.Value ?? Settings.TooltipStyles.Sentence)
             {
                 case Settings.TooltipStyles.Short:
-                    return "Storehouse: " + string.Join(", ", homes.Select(h => h.Slug));
+                    return "Storehouse: " + string.Join(", ", homes.Select(h => h.Name));
                 case Settings.TooltipStyles.Custom:
                     // Custom puts the store names in place of {stores}; an empty format shows nothing.
                     var format = Settings.TooltipFormat?.Value;
                     return string.IsNullOrEmpty(format)
                         ? null
-                        : format.Replace("{stores}", string.Join(", ", homes.Select(h => h.Slug)));
+                        : format.Replace("{stores}", string.Join(", ", homes.Select(h => h.Name)));
             }
             return homes.Count <= 2
                 ? "Storehouse: goes in " + string.Join(" or ", homes.Select(h => h.Spoken))

@@ -13,9 +13,9 @@ internal static class ItemRules
     private static ObjectDB? forDb;
     private static ZNetScene? forScene;
     private static readonly HashSet<string> made = new HashSet<string>();
-    private static readonly HashSet<string> cooked = new HashSet<string>();   // raw meat and fish: the cooking station's input
+    private static readonly HashSet<string> raw = new HashSet<string>();      // raw meat and fish: the cooking station's input
     private static readonly HashSet<string> roasted = new HashSet<string>();
-    private static readonly HashSet<string> smelted = new HashSet<string>();  // smelter inputs that are not food: the ores
+    private static readonly HashSet<string> ores = new HashSet<string>();     // smelter inputs that are not food: the ores
     private static readonly HashSet<string> fuel = new HashSet<string>();     // what that smelter burns
     private static readonly HashSet<string> grown = new HashSet<string>();    // what a named plant drops when it matures
     private static readonly HashSet<string> bars = new HashSet<string>();     // what the same smelter makes from them: the bars
@@ -61,7 +61,7 @@ internal static class ItemRules
         forDb = db;
         forScene = scene;
         // Rebuilt from scratch so items from a previous world do not linger.
-        foreach (var s in new[] { made, cooked, roasted, smelted, fuel, grown, bars, brewed, brewing })
+        foreach (var s in new[] { made, raw, roasted, ores, fuel, grown, bars, brewed, brewing })
         {
             s.Clear();
         }
@@ -97,7 +97,7 @@ internal static class ItemRules
                         // add their output to made and nothing else.
                         if (prefab.name.Contains("cookingstation")) // the raw meat straight off the animals goes in here
                         {
-                            Add(cooked, c.m_from);
+                            Add(raw, c.m_from);
                             Add(roasted, c.m_to);
                         }
                     }
@@ -155,13 +155,13 @@ internal static class ItemRules
         {
             // A coal-fired conversion that takes raw meat or anything edible, or yields something
             // edible, is logged rather than called ore.
-            if (cooked.Contains(from.m_itemData?.m_shared?.m_name ?? "") || Edible(from) || Edible(to))
+            if (raw.Contains(from.m_itemData?.m_shared?.m_name ?? "") || Edible(from) || Edible(to))
             {
                 odd.Add(from.name + " (" + station + ")");
             }
             else
             {
-                Add(smelted, from);
+                Add(ores, from);
                 Add(bars, to);
             }
         }
@@ -177,7 +177,7 @@ internal static class ItemRules
         // the early pass that finds nothing logs nothing.
         if (db && scene)
         {
-            Plugin.Log.LogInfo($"Item types: {made.Count} made items, {cooked.Count} raw for the cooking station, {smelted.Count} smelter inputs, " +
+            Plugin.Log.LogInfo($"Item types: {made.Count} made items, {raw.Count} raw for the cooking station, {ores.Count} smelter inputs, " +
                 $"{fuel.Count} smelter fuel(s), {grown.Count} crop yields, {brewing.Count} fermenter bases, {brewed.Count} fermenter drinks.");
         }
     }
@@ -215,7 +215,7 @@ internal static class ItemRules
             return false;
         }
         Refresh();
-        return !smelted.Contains(i.m_shared.m_name) && StorageReviewPolicy.CoinOrGoldName(i.m_dropPrefab.name);
+        return !ores.Contains(i.m_shared.m_name) && StorageReviewPolicy.CoinOrGoldName(i.m_dropPrefab.name);
     }
     public static bool Jewel(ItemDrop.ItemData i) => i.m_dropPrefab && StorageReviewPolicy.JewelName(i.m_dropPrefab.name);
     public static bool RawMeat(ItemDrop.ItemData i)
@@ -224,7 +224,7 @@ internal static class ItemRules
         var name = i.m_shared.m_name;
         // Eggs are excluded first, because a cooking station may also take them. The cooking
         // station's roasted outputs still count as meat.
-        return !Egg(i) && (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Fish || cooked.Contains(name) || roasted.Contains(name) || animalParts.Contains(name));
+        return !Egg(i) && (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Fish || raw.Contains(name) || roasted.Contains(name) || animalParts.Contains(name));
     }
     private static bool Egg(ItemDrop.ItemData i) => eggs.Contains(i.m_shared.m_name);
     public static bool Plant(ItemDrop.ItemData i)
@@ -237,7 +237,7 @@ internal static class ItemRules
     public static bool Ore(ItemDrop.ItemData i)
     {
         Refresh();
-        return smelted.Contains(i.m_shared.m_name);
+        return ores.Contains(i.m_shared.m_name);
     }
     public static bool StoneCoal(ItemDrop.ItemData i)
     {

@@ -276,7 +276,7 @@ namespace Calsato.Storehouse
             Filter fromF = Filter.For(fromInventory);
             if (toF == null && fromF == null) return true;
             ItemDrop.ItemData at;
-            bool bayConflict;
+            bool swaps;
             string bayReason;
 
             if (Mannequins.Holds(to))
@@ -299,14 +299,14 @@ namespace Calsato.Storehouse
                 if (!toF.Allows(item) || !TypedSlots.Place(to, item, ref mx, ref my, out msg, exempt)) { toF.Refuse(item, msg); __result = false; return false; }
                 pos = new Vector2i(mx, my);
             }
-            else if (toF != null && !toF.AllowsIn(to, item, out string msg2, amount, pos)) { toF.Refuse(item, msg2); __result = false; return false; }
+            else if (toF != null && !toF.AllowsIn(to, item, out string said, amount, pos)) { toF.Refuse(item, said); __result = false; return false; }
 
             at = to.GetItemAt(pos.x, pos.y);
             // A drop swaps when a whole stack lands on a cell holding something it cannot merge
             // with. That is a different item, another quality of an item with qualities, or an
             // unstackable item. The cell's item then goes back to the source.
-            bayConflict = at != null && at != item && (at.m_shared.m_name != item.m_shared.m_name || (item.m_shared.m_maxQuality > 1 && at.m_quality != item.m_quality) || at.m_shared.m_maxStackSize == 1) && item.m_stack == amount;
-            if (bayConflict && fromF != null && !fromF.Allows(at))
+            swaps = at != null && at != item && (at.m_shared.m_name != item.m_shared.m_name || (item.m_shared.m_maxQuality > 1 && at.m_quality != item.m_quality) || at.m_shared.m_maxStackSize == 1) && item.m_stack == amount;
+            if (swaps && fromF != null && !fromF.Allows(at))
             {
                 fromF.Refuse(at, null);
                 __result = false;
@@ -314,7 +314,7 @@ namespace Calsato.Storehouse
             }
             // With a per-bay rule, the returning item is checked at the dragged item's old cell,
             // where the swap would put it.
-            if (bayConflict && fromF != null && fromF.KindPerBay && fromInventory != to && !fromF.AllowsIn(fromInventory, at, out bayReason, at.m_stack, item.m_gridPos))
+            if (swaps && fromF != null && fromF.KindPerBay && fromInventory != to && !fromF.AllowsIn(fromInventory, at, out bayReason, at.m_stack, item.m_gridPos))
             {
                 fromF.Refuse(at, bayReason);
                 __result = false;
@@ -411,8 +411,8 @@ namespace Calsato.Storehouse
             if (kind.Filter is var bf && bf != null && bf.KindPerBay) { var (used, bays) = bf.BayUse(__instance.GetInventory()); if (bays > 0) __result += $"\n<color=#b0a890>Bays: {used}/{bays}</color>"; }
             // Includes inactive children. With no StoreContents the value is 0 and no line is
             // added.
-            if (__instance.GetComponentsInChildren<StoreContents>(true).Select(c => c.UnrepresentedKindCount).DefaultIfEmpty(0).Max() is int floor and > 0)
-                __result += $"\n<color=#e0bd7c>{floor} stored {(floor == 1 ? "kind has" : "kinds have")} no display place. Open the inventory.</color>";
+            if (__instance.GetComponentsInChildren<StoreContents>(true).Select(c => c.UnrepresentedKindCount).DefaultIfEmpty(0).Max() is int unplaced and > 0)
+                __result += $"\n<color=#e0bd7c>{unplaced} stored {(unplaced == 1 ? "kind has" : "kinds have")} no display place. Open the inventory.</color>";
             if (__instance.GetComponentsInChildren<StoreContents>(true).Select(c => c.MoreInStorage).DefaultIfEmpty(0).Max() is int more and > 0)
                 __result += Mannequins.Is(kind) ? $"\n<color=#b0a890>{more} {(more == 1 ? "piece" : "pieces")} not worn.</color>" : $"\n<color=#b0a890>{more} more in storage.</color>";
             if (Mannequins.Is(kind) && Mannequins.Counts(__instance) is string counts) __result += "\n<color=#b0a890>" + counts + "</color>";
@@ -461,11 +461,11 @@ namespace Calsato.Storehouse
             // store is empty, which means the top.
             if (opening) openRow = c.GetInventory()?.GetAllItems() is { } items && items.Any(i => i != null) ? items.Where(i => i != null).Min(i => i.m_gridPos.y) : -1;
             var size = new Vector2(view.rect.height, scroll.content.rect.height);
-            float placed = scroll.verticalNormalizedPosition;
+            float current = scroll.verticalNormalizedPosition;
             // A size change gives at least two more placement frames and skips the hand-scroll
             // test that frame.
             if (size != scrolledSize) { scrolledSize = size; scrollFrames = Mathf.Max(scrollFrames, 2); }
-            else if (!opening && scrollFrames <= 0 && !float.IsNaN(placedAt) && Mathf.Abs(placed - placedAt) > .002f) { handScrolled = true; return; }
+            else if (!opening && scrollFrames <= 0 && !float.IsNaN(placedAt) && Mathf.Abs(current - placedAt) > .002f) { handScrolled = true; return; }
             if (!opening && scrollFrames <= 0) return;
             // During the opening half second frames are not used up.
             if (!opening) scrollFrames--;
@@ -487,7 +487,7 @@ namespace Calsato.Storehouse
             ((RectTransform)cell.transform).GetWorldCorners(corners);
             // corners[1] is the cell's top-left corner. Example: content 1000, view 400, extent
             // 600; a cell top 300 below the content top gives 1 − 300/600 = 0.5.
-            float top = scroll.content.rect.yMax - ((Transform)scroll.content).InverseTransformPoint(corners[1]).y;  // the cell's top edge, below the content's top, in content coordinates
+            float top = scroll.content.rect.yMax - scroll.content.InverseTransformPoint(corners[1]).y;  // the cell's top edge, below the content's top, in content coordinates
             return Mathf.Clamp01(1f - top / extent);
         }
 

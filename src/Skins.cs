@@ -98,7 +98,7 @@ internal static class Skins
         var p = Player.m_localPlayer;
         // Ignored while the player is typing or a menu is open, so the key can still be used as
         // text.
-        if (!p || Console.IsVisible() || TextInput.IsVisible() || Menu.IsVisible() || InventoryGui.IsVisible() || Minimap.InTextInput() || ((bool)Chat.instance && Chat.instance.HasFocus()))
+        if (!p || Console.IsVisible() || TextInput.IsVisible() || Menu.IsVisible() || InventoryGui.IsVisible() || Minimap.InTextInput() || (Chat.instance && Chat.instance.HasFocus()))
         {
             return;
         }

@@ -225,10 +225,10 @@ internal static class TypedSlots
         ? -1 : it.m_gridPos.y * w + it.m_gridPos.x;
     }
 
-    bool Keep(ItemDrop.ItemData it, out int c2)
+    bool Keep(ItemDrop.ItemData it, out int cell)
     {
       int c = At(it);
-      c2 = c;
+      cell = c;
       return c >= 0 && c < m.CellClass.Length && m.Classes[m.CellClass[c]].Takes(it);
     }
   }
@@ -380,7 +380,7 @@ internal static class TypedSlots
     int cells = Math.Min(m.CellClass.Length, w * inv.GetHeight());
     hintCells = new string[cells];
     blockedCells = new bool[cells];
-    var kept = kind?.Filter;
+    var filter = kind?.Filter;
     var gear = inv.GetAllItems().Where(it => it is { m_shared: not null } && it.m_dropPrefab).ToList();
     var basis = m.Basis(inv, gear);
     int before = basis.Shown;
@@ -394,7 +394,7 @@ internal static class TypedSlots
         .Select(k => m.CellHint[k])
         .Where(h => h != null).Distinct()
         .Where(h => { var probe = Sample(h); return probe != null && cls.Takes(probe)
-          && kept?.Allows(probe) != false; }).ToList();         // the ghost says what the rule would keep, not what the model alone would allow
+          && filter?.Allows(probe) != false; }).ToList();       // the ghost says what the rule would keep, not what the model alone would allow
       var more = takes.Where(h => basis.With(Sample(h), klass, false).Shown > before).ToList();
       // how many more of them would still show, hung one after another
       var work = new List<string>(more);
