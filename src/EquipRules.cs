@@ -208,7 +208,7 @@ internal static class EquipRules
         ObjectDB db = ObjectDB.instance;
         if (!db) return null;
         // A new ObjectDB or a different recipe count empties the cache.
-        if (!ReferenceEquals(db, recipesOf) || db.m_recipes.Count != recipeCount) { recipeOf.Clear(); recipesOf = db; recipeCount = db.m_recipes.Count; }
+        if (!ReferenceEquals(db, cachedDb) || db.m_recipes.Count != recipeCount) { recipeOf.Clear(); cachedDb = db; recipeCount = db.m_recipes.Count; }
         // Keyed by the item's shared name. Items with a null name all share the "" entry.
         string key = item.m_shared.m_name ?? "";
         // A null result is stored too, so an item without a recipe is not scanned again.
@@ -216,7 +216,7 @@ internal static class EquipRules
         return recipe;
     }
 
-    private static ObjectDB recipesOf;
+    private static ObjectDB cachedDb;
 
     /// <summary>
     /// Forge (2) at level 3 with quality 2 gives 2032. Stations stay ahead of each other while

@@ -70,7 +70,7 @@ internal sealed class Kind
         }
     }
 
-    public int Width => Planks > 0 ? Settings.SlotsPerPlank.Value : (Columns > 0 ? Columns : 8);
+    public int Width => Planks > 0 ? Settings.SlotsPerPlank.Value : (Columns > 0 ? Columns : Kinds.Columns);
     /// <summary>
     /// Planks win over everything else. Without them the Rows setting is used, then TypedSlots.Rows
     /// for this width, and DefaultRows only when that gives null.

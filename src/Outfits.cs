@@ -195,16 +195,16 @@ internal static class Outfits
 
             while (q.Values.Any(q => q.Count > 0))
             {
-                var forms2 = new Dictionary<Slot, Piece>();
+                var pieces = new Dictionary<Slot, Piece>();
                 foreach (var s in body)
                 {
                     if (q[s].Count > 0)
                     {
-                        forms2[s] = q[s].Dequeue();
+                        pieces[s] = q[s].Dequeue();
                     }
                 }
 
-                sets.Add((g.Key, forms2));
+                sets.Add((g.Key, pieces));
             }
         }
 
@@ -496,7 +496,7 @@ internal static class Outfits
     /// until nothing moves. Returns the moved pieces' new cells.</summary>
     public static Dictionary<int, (int X, int Y)> Tidy(IList<Piece> items, int figures, int width)
     {
-        var out2 = new Dictionary<int, (int X, int Y)>();
+        var moved = new Dictionary<int, (int X, int Y)>();
         var at = items.ToDictionary(p => p.Index, p => (p.X, p.Y));
         var taken = new HashSet<(int X, int Y)>(at.Values);
         var changed = true;
@@ -540,9 +540,9 @@ internal static class Outfits
                         if (blocker != null && !blocker.Pinned && ColumnOf(blocker.Slot) == p.X)
                         {
                             at[blocker.Index] = (p.X, p.Y);
-                            out2[blocker.Index] = (p.X, p.Y);
+                            moved[blocker.Index] = (p.X, p.Y);
                             at[p.Index] = (col, p.Y);
-                            out2[p.Index] = (col, p.Y);
+                            moved[p.Index] = (col, p.Y);
                             changed = true;
                         }
                         continue;
@@ -550,12 +550,12 @@ internal static class Outfits
                     taken.Remove((p.X, p.Y));
                     taken.Add((col, p.Y));
                     at[p.Index] = (col, p.Y);
-                    out2[p.Index] = (col, p.Y);
+                    moved[p.Index] = (col, p.Y);
                     changed = true;
                 }
             }
         }
 
-        return out2;
+        return moved;
     }
 }
