@@ -19,10 +19,10 @@ namespace Calsato.Storehouse
         {
             new Terminal.ConsoleCommand("storehouse_fill",
                 "[n|full] [items...] fills the store you look at with what it takes",
-                Fill, true);
+                Fill, Cheat);
             new Terminal.ConsoleCommand("storehouse_coverage",
                 "writes BepInEx/storehouse-coverage.md: every player item, its type, which stores take it",
-                Coverage, true);
+                Coverage, Cheat);
         }
 
         /// <summary>
@@ -47,11 +47,11 @@ namespace Calsato.Storehouse
                 // RaycastAll gives hits in no set order, hence the sort by distance. Non-store
                 // hits are skipped rather than blocking the ray, trigger colliders are ignored,
                 // and every layer is tested up to 50 m.
-                var camHits = Physics.RaycastAll(camT.position, camT.forward, 50f, ~0, QueryTriggerInteraction.Ignore)
+                var camStore = Physics.RaycastAll(camT.position, camT.forward, 50f, ~0, QueryTriggerInteraction.Ignore)
                     .OrderBy(h => h.distance)
                     .Select(h => h.collider.GetComponentInParent<Container>())
                     .FirstOrDefault(Ours);
-                if (camHits) return camHits;
+                if (camStore) return camStore;
             }
 
             // look at it
@@ -150,7 +150,7 @@ namespace Calsato.Storehouse
                     var fresh = Stack(prefab);
                     // A kind refused in any round stays in refused, and the summary leaves it out
                     // of the kind count and the list.
-                    if (filter != null && !filter.AllowsIn(inv, fresh, out var why)) { refused.Add(prefab.name); continue; }
+                    if (filter != null && !filter.AllowsIn(inv, fresh, out _)) { refused.Add(prefab.name); continue; }
                     // Only a stack the inventory accepted is counted.
                     if (inv.AddItem(fresh)) added++;
                 }
@@ -221,9 +221,9 @@ namespace Calsato.Storehouse
                 // unshowable is empty.
                 if (model != null && model.Ready)
                 {
-                    var none = eligible.Where(p => !Showable(model, p)).Select(p => p.name).ToList();
-                    unshowable = none;
-                    eligible = eligible.Where(p => !none.Contains(p.name)).ToList();
+                    var notShowable = eligible.Where(p => !Showable(model, p)).Select(p => p.name).ToList();
+                    unshowable = notShowable;
+                    eligible = eligible.Where(p => !notShowable.Contains(p.name)).ToList();
                 }
             }
             // one stack of each type present, not arbitrary first ones:
@@ -293,7 +293,7 @@ namespace Calsato.Storehouse
             }
             var path = Path.Combine(Paths.BepInExRootPath, "storehouse-coverage.md");
             // the version names which build wrote it
-            File.WriteAllText(path, $"# Storehouse coverage ({"0.8.8"}, {DateTime.Now:yyyy-MM-dd HH:mm})\n\n{counted} player items, {uncovered} taken by no store.\n\n" + rows);
+            File.WriteAllText(path, $"# Storehouse coverage ({Plugin.Version}, {DateTime.Now:yyyy-MM-dd HH:mm})\n\n{counted} player items, {uncovered} taken by no store.\n\n" + rows);
             args.Context.AddString($"Storehouse: coverage of {counted} items written to {path} ({uncovered} without a store).");
         }
     }
@@ -323,7 +323,7 @@ namespace Calsato.Storehouse
             // matte: every gloss, smoothness, metal or specular float goes
             // to zero and a specular colour to black; the first material
             // made logs which ones it found
-            var trophy = new List<string>();
+            var zeroed = new List<string>();
             for (int i = 0; i < m.shader.GetPropertyCount(); i++)
             {
                 var t = m.shader.GetPropertyType(i);
@@ -332,13 +332,13 @@ namespace Calsato.Storehouse
                 if ((t == UnityEngine.Rendering.ShaderPropertyType.Float || t == UnityEngine.Rendering.ShaderPropertyType.Range)
                     && (name.IndexOf("gloss", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("smooth", StringComparison.OrdinalIgnoreCase) >= 0
                         || name.IndexOf("metal", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("spec", StringComparison.OrdinalIgnoreCase) >= 0))
-                { m.SetFloat(name, 0f); trophy.Add(name); }
+                { m.SetFloat(name, 0f); zeroed.Add(name); }
                 else if (t == UnityEngine.Rendering.ShaderPropertyType.Color && name.IndexOf("spec", StringComparison.OrdinalIgnoreCase) >= 0)
-                { m.SetColor(name, Color.black); trophy.Add(name); }
+                { m.SetColor(name, Color.black); zeroed.Add(name); }
             }
             // Counted before this material is stored, so only the first one logs, and again after
             // ReleaseAll.
-            if (made.Count == 0) Plugin.Log.LogInfo("Hide panels: matte (" + (trophy.Count > 0 ? string.Join(", ", trophy) : "the shader has no gloss settings") + ").");
+            if (made.Count == 0) Plugin.Log.LogInfo("Hide panels: matte (" + (zeroed.Count > 0 ? string.Join(", ", zeroed) : "the shader has no gloss settings") + ").");
             return made[key] = m;
         }
 

@@ -76,9 +76,9 @@ namespace Calsato.Storehouse
 			if (anim != null)
 				sb.AppendLine($"{pad}  Animator controller='{(anim.runtimeAnimatorController ? anim.runtimeAnimatorController.name : "-")}' params=" +
 					(anim.runtimeAnimatorController ? string.Join(",", anim.parameters.Select(x => x.name)) : ""));
-			Animation anim2 = go.GetComponent<Animation>();
-			if (anim2 != null)
-				sb.AppendLine($"{pad}  Animation clips=" + string.Join(",", anim2.Cast<AnimationState>().Select(s => s.name)));
+			Animation animation = go.GetComponent<Animation>();
+			if (animation != null)
+				sb.AppendLine($"{pad}  Animation clips=" + string.Join(",", animation.Cast<AnimationState>().Select(s => s.name)));
 
 			// Iterating a Transform also yields inactive children, so disabled branches are dumped
 			// too.

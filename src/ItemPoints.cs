@@ -40,12 +40,12 @@ namespace Calsato.Storehouse {
             if (rows == null) {
                 Load();
             }
-            string search = Key(parts);
-            ValueTuple<string, Vector3, Vector3, Vector3[]> memory;
+            string key = Key(parts);
+            ValueTuple<string, Vector3, Vector3, Vector3[]> row;
             // A kept entry is used only if the mesh key matches and both box corners lie within
             // 0.1 mm on every axis; otherwise the model is read again.
-            if (rows.TryGetValue(prefab, out memory) && memory.Item1 == search && Near(memory.Item2, box.min) && Near(memory.Item3, box.max)) {
-                return memory.Item4;
+            if (rows.TryGetValue(prefab, out row) && row.Item1 == key && Near(row.Item2, box.min) && Near(row.Item3, box.max)) {
+                return row.Item4;
             }
             Stopwatch sw = Stopwatch.StartNew();
             string why;
@@ -58,7 +58,7 @@ namespace Calsato.Storehouse {
                 return null;
             }
             Vector3[] points = Sample(all);
-            rows[prefab] = new ValueTuple<string, Vector3, Vector3, Vector3[]>(search, box.min, box.max, points);
+            rows[prefab] = new ValueTuple<string, Vector3, Vector3, Vector3[]>(key, box.min, box.max, points);
             dirty = true;
             Plugin.Log.LogInfo(string.Format("Item points: '{0}' read from the GPU, {1} vertices, {2} points kept, in {3} ms.",
                     prefab, all.Count, points.Length, sw.ElapsedMilliseconds));
@@ -75,7 +75,7 @@ namespace Calsato.Storehouse {
             return string.Join("|", parts.Select((ItemVisual.Part p) => {
     // A part with no mesh still adds "-", so adding or removing parts changes the key.
     return p.Mesh ? string.Format(
-            "{0}:{1}", ((Object)p.Mesh).name, p.Mesh.vertexCount) : "-";
+            "{0}:{1}", p.Mesh.name, p.Mesh.vertexCount) : "-";
 }));
         }
 
@@ -93,7 +93,7 @@ namespace Calsato.Storehouse {
                     Vector3[] vs = part.Readable ? part.Mesh.vertices : Gpu(part.Mesh, out why);
                     if (vs == null) {
                         // The mesh name goes before the reason Gpu gave.
-                        why = ((Object)part.Mesh).name + ": " + why;
+                        why = part.Mesh.name + ": " + why;
                         return null;
                     }
                     foreach (Vector3 v in vs) {
@@ -128,14 +128,14 @@ namespace Calsato.Storehouse {
                     why = "no vertex buffer";
                     return null;
                 }
-                AsyncGPUReadbackRequest get = AsyncGPUReadback.Request(buffer);
+                AsyncGPUReadbackRequest request = AsyncGPUReadback.Request(buffer);
                 // This blocks until the GPU has returned the whole buffer.
-                get.WaitForCompletion();
-                if (get.hasError) {
+                request.WaitForCompletion();
+                if (request.hasError) {
                     why = "the GPU read-back failed";
                     return null;
                 }
-                bytes = get.GetData<byte>().ToArray();
+                bytes = request.GetData<byte>().ToArray();
             }
             int size = format == VertexAttributeFormat.Float32 ? 4 : 2;
             // The last vertex must still have all three components: 100 vertices of stride 32 at
@@ -144,15 +144,15 @@ namespace Calsato.Storehouse {
                 why = string.Format("{0} bytes for {1} vertices of {2}", bytes.Length, count, stride);
                 return null;
             }
-            Vector3[] v2 = new Vector3[count];
+            Vector3[] positions = new Vector3[count];
             for (int i = 0; i < count; i++) {
                 int at = i * stride + offset;
-                v2[i] =
+                positions[i] =
                         format == VertexAttributeFormat.Float32 ? new Vector3(BitConverter.ToSingle(bytes, at), BitConverter.ToSingle(bytes, at + 4), BitConverter.ToSingle(bytes, at + 8))
                     : new Vector3(Mathf.HalfToFloat(BitConverter.ToUInt16(bytes, at)), Mathf.HalfToFloat(BitConverter.ToUInt16(bytes, at + 2)),
             Mathf.HalfToFloat(BitConverter.ToUInt16(bytes, at + 4)));
             }
-            return v2;
+            return positions;
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace Calsato.Storehouse {
                         Vector3 max = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                         // The count is stored as ushort, so a row holds at most 65535 points; an
                         // entry with none is dropped.
-                        Vector3[] points = new Vector3[(int)br.ReadUInt16()];
+                        Vector3[] points = new Vector3[br.ReadUInt16()];
                         for (int j = 0; j < points.Length; j++) {
                             points[j] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                         }

@@ -216,8 +216,8 @@ internal sealed class ItemVisual
 		if (!attach || WallFrame() is not { } wall) return null;
 		var standing = attach.Find("attachobj") ?? attach;
 		// The item's own hanging offsets where it has them, none otherwise.
-		var things = prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_itemStandOffsets;
-		var settings = things?.FirstOrDefault(o => (o.m_orientations & ItemStand.HangOrientation.HangDown) != 0)
+		var offsets = prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_itemStandOffsets;
+		var settings = offsets?.FirstOrDefault(o => (o.m_orientations & ItemStand.HangOrientation.HangDown) != 0)
 			?? new ItemStand.OrientationSettings();
 		var model = UnityEngine.Matrix4x4.TRS(attach.localPosition + settings.m_position,
 			attach.localRotation * UnityEngine.Quaternion.Euler(settings.m_rotation),
@@ -248,11 +248,11 @@ internal sealed class ItemVisual
 			});
 		}
 		// The first box replaces the default box, so the origin is not taken in.
-		var fits = true;
+		var first = true;
 		foreach (var p in v.Parts)
 		{
 			var b = Geometry.Xform(p.M, p.Mesh.bounds);
-			if (fits) { v.Bounds = b; fits = false; }
+			if (first) { v.Bounds = b; first = false; }
 			else v.Bounds.Encapsulate(b);
 		}
 		// A squared size under 1e-8 is a size under 1e-4 on every axis. Returning null lets Get
@@ -330,7 +330,7 @@ internal sealed class ItemVisual
 		}
 
 		var v = new ItemVisual { RootScaleV = root.localScale, prefabName = prefab.name };
-		bool fits = true;
+		bool first = true;
 		int unreadable = 0;
 		foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
 		{
@@ -373,7 +373,7 @@ internal sealed class ItemVisual
 		{
 			if (!p.Readable) unreadable++;
 			var b = Geometry.Xform(p.M, p.Mesh.bounds);
-			if (fits) { v.Bounds = b; fits = false; }
+			if (first) { v.Bounds = b; first = false; }
 			else v.Bounds.Encapsulate(b);
 		}
 		// Nothing shown at rest: read again with the hidden parts.

@@ -187,7 +187,7 @@ internal sealed class StoreContents : MonoBehaviour
             StoreUnit unit = model.Units[s.Unit];
             if (look == null || s.Draw is UnitPlan.Draw.None or UnitPlan.Draw.Undrawn) continue;
             bool split = plan.Split.TryGetValue(s.Unit, out PlanSplit side);
-            ItemVisual wears = plan.Topless ? look.Topless : look;
+            ItemVisual drawn = plan.Topless ? look.Topless : look;
             var ats = new List<Matrix4x4>();
             if (s.Draw == UnitPlan.Draw.Crop)
             {
@@ -213,7 +213,7 @@ internal sealed class StoreContents : MonoBehaviour
             {
                 Matrix4x4 at = a;
                 // A copy in a shared crate stays inside its kind's slice, or is not drawn.
-                if (!split || StoreModel.KeepSide(ref at, look.Bounds, side)) placed.Add((wears, at));
+                if (!split || StoreModel.KeepSide(ref at, look.Bounds, side)) placed.Add((drawn, at));
             }
             if (s.Bind && model.Bindings.TryGetValue(s.Unit, out Mesh bound)) Add(extra, model.FrameMat, bound, Matrix4x4.identity);
         }
