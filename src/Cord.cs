@@ -27,16 +27,16 @@ internal static class Cord
         if (!hemp) return;
         if (!groups.TryGetValue(hemp, out List<CombineInstance>? list)) groups[hemp] = list = new List<CombineInstance>();
         Vector3 centre = Vector3.zero;
-        // over is the lowest piece centre and bottom is the highest piece top. For example,
+        // lowestCentre is the lowest piece centre and highestTop is the highest piece top. For example,
         // centres at 0.2 and 0.5 with tops at 0.3 and 0.6 give a leash of 0.6 + 0.12 - 0.2 = 0.52.
-        float bottom = float.MinValue, over = float.MaxValue;
-        foreach (Bounds b in pieces) { centre += b.center; bottom = Mathf.Max(bottom, b.max.y); over = Mathf.Min(over, b.center.y); }
+        float highestTop = float.MinValue, lowestCentre = float.MaxValue;
+        foreach (Bounds b in pieces) { centre += b.center; highestTop = Mathf.Max(highestTop, b.max.y); lowestCentre = Mathf.Min(lowestCentre, b.center.y); }
         centre /= pieces.Count;
 
-        float leash = bottom + 0.12f - over;
-        // Box is a unit cube centred on the origin, so centring it at over + leash/2 spans exactly
-        // from over to over + leash, with a 9 mm section.
-        list.Add(new CombineInstance { mesh = strand!, transform = Matrix4x4.TRS(new Vector3(centre.x, over + leash / 2f, centre.z), Quaternion.identity, new Vector3(0.009f, leash, 0.009f)) });
+        float leash = highestTop + 0.12f - lowestCentre;
+        // Box is a unit cube centred on the origin, so centring it at lowestCentre + leash/2 spans exactly
+        // from lowestCentre to lowestCentre + leash, with a 9 mm section.
+        list.Add(new CombineInstance { mesh = strand!, transform = Matrix4x4.TRS(new Vector3(centre.x, lowestCentre + leash / 2f, centre.z), Quaternion.identity, new Vector3(0.009f, leash, 0.009f)) });
         foreach (Bounds b in pieces)
         {
             // The radius is 35% of the smaller footprint side plus 3 mm. A piece 0.1 across gives

@@ -153,8 +153,8 @@ namespace Calsato.Storehouse
                     // filling one cell before the next.
                     var order = pool.OrderBy(o => o.ord).ThenBy(o => o.cell).Select(o => o.c).ToList();
                     // Each dealt item shows at least one copy whenever its pool is not empty.
-                    int n2 = Math.Max(1, (int)Math.Ceiling(order.Count * fill));
-                    deal.AddRange(order.Take(n2));
+                    int count = Math.Max(1, (int)Math.Ceiling(order.Count * fill));
+                    deal.AddRange(order.Take(count));
                 }
             }
             return deal;

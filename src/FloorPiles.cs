@@ -128,9 +128,9 @@ namespace Calsato.Storehouse
                         .Where(x => x.k == k).Select(x => x.r.Bay).Distinct().Count())).ThenBy(k => Kinds.IndexOf(k)).FirstOrDefault();
                 if (pick != null) regions.Add((pick, Whole[(pick, b)]));
             }
-            float it = known.Sum(k => mass[k]), occ = Mathf.Max(1e-6f, regions.Sum(x => x.r.Volume));
+            float totalMass = known.Sum(k => mass[k]), occ = Mathf.Max(1e-6f, regions.Sum(x => x.r.Volume));
             // A slot count below 1 is treated as 1.
-            float fill = Mathf.Clamp01(it / Mathf.Max(1, slots));
+            float fill = Mathf.Clamp01(totalMass / Mathf.Max(1, slots));
             bool several = known.Count > 1;
             foreach (string k in kinds)
             {

@@ -21,26 +21,26 @@ internal static class Holders {
 	/// </summary>
 	public static int Add(StoreModel model, Vector3[] contacts, Dictionary<Material, List<CombineInstance>> groups) {
 		if (!model.FrameMat || !model.Frame) return 0;
-		if (!made.TryGetValue(model, out Made a) || a.Version != model.Version || !a.Peg) {
+		if (!made.TryGetValue(model, out Made entry) || entry.Version != model.Version || !entry.Peg) {
 			// The entry being replaced gives up its own meshes and shade; the wood is the model's.
-			if (a != null) foreach (Object o in new Object[] { a.Peg, a.Collar, a.Dark }) if (o) Object.Destroy(o);
+			if (entry != null) foreach (Object o in new Object[] { entry.Peg, entry.Collar, entry.Dark }) if (o) Object.Destroy(o);
 			Vector2 uv = WoodUv(model.Frame);
-			made[model] = a = new Made { Version = model.Version,
+			made[model] = entry = new Made { Version = model.Version,
 				Peg = Box("storehouse_peg", uv), Collar = Box("storehouse_collar", uv),
 				Wood = model.FrameMat, Dark = Atlas.Shade(model.FrameMat, 0.35f, "storehouse_" + model.Key + "_collar") };
 			Plugin.Log.LogInfo($"{model.Title}: holders in the frame's wood (atlas {uv.x:F3}, {uv.y:F3}).");
 		}
 		// Groups persist across calls, so later models with the same materials append to the same
 		// lists.
-		if (!groups.TryGetValue(a.Wood, out List<CombineInstance> peg)) groups[a.Wood] = peg = new List<CombineInstance>();
-		if (!groups.TryGetValue(a.Dark, out List<CombineInstance> col)) groups[a.Dark] = col = new List<CombineInstance>();
+		if (!groups.TryGetValue(entry.Wood, out List<CombineInstance> peg)) groups[entry.Wood] = peg = new List<CombineInstance>();
+		if (!groups.TryGetValue(entry.Dark, out List<CombineInstance> col)) groups[entry.Dark] = col = new List<CombineInstance>();
 		foreach (Vector3 c in contacts) {
 			// The peg's long axis is z. Its 0.025 height is centred 0.0135 below the contact, so
 			// its top sits at -0.001. The collar is 0.003 thick and centred at -0.0018, so its top
 			// sits at -0.0003, just under the contact.
-			peg.Add(new CombineInstance { mesh = a.Peg, transform = Matrix4x4.TRS(
+			peg.Add(new CombineInstance { mesh = entry.Peg, transform = Matrix4x4.TRS(
 				c + new Vector3(0f, -0.0135f, 0f), Quaternion.identity, new Vector3(0.025f, 0.025f, 0.06f)) });
-			col.Add(new CombineInstance { mesh = a.Collar, transform = Matrix4x4.TRS(
+			col.Add(new CombineInstance { mesh = entry.Collar, transform = Matrix4x4.TRS(
 				c + new Vector3(0f, -0.0018f, 0f), Quaternion.identity, new Vector3(0.035f, 0.003f, 0.035f)) });
 		}
 		return contacts.Length;

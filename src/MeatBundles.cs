@@ -83,10 +83,10 @@ internal static class MeatBundles
             string atlasPath = Path.Combine(folder, "meatbundles_atlas.png");
             if (mat && File.Exists(atlasPath))
             {
-                Texture2D tex2 = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "storehouse_meatbundles_atlas" };
-                ImageConversion.LoadImage(tex2, File.ReadAllBytes(atlasPath));
-                tex2.filterMode = FilterMode.Point;
-                mat.SetTexture("_MainTex", tex2);
+                Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = "storehouse_meatbundles_atlas" };
+                ImageConversion.LoadImage(tex, File.ReadAllBytes(atlasPath));
+                tex.filterMode = FilterMode.Point;
+                mat.SetTexture("_MainTex", tex);
             }
 
             recipes = new Dictionary<string, Recipe>();
@@ -110,8 +110,8 @@ internal static class MeatBundles
             hooks = new Dictionary<int, (Vector3, bool)>();
             if (root.TryGetValue("_hooks_meatrack_r4", out object? hk) && hk is Dictionary<string, object?> all)
                 foreach (KeyValuePair<string, object?> kv in all)
-                    if (int.TryParse(kv.Key, out int num) && kv.Value is Dictionary<string, object?> d)
-                        hooks[num] = (Vec(d, "hook_point"), d.TryGetValue("faces", out object? f) && f as string == "back");
+                    if (int.TryParse(kv.Key, out int slot) && kv.Value is Dictionary<string, object?> d)
+                        hooks[slot] = (Vec(d, "hook_point"), d.TryGetValue("faces", out object? f) && f as string == "back");
 
             Plugin.Log.LogInfo($"Meat Rack bundles: {recipes.Count} item recipes, {hooks.Count} hooks, from {folder}.");
         }

@@ -40,7 +40,7 @@ namespace Calsato.Storehouse
             new Dictionary<string, Region>(StringComparer.Ordinal);
         public readonly HashSet<string> Exempt =
             new HashSet<string>(StringComparer.Ordinal);
-        private readonly Dictionary<string, Material> games =
+        private readonly Dictionary<string, Material> gameMaterials =
             new Dictionary<string, Material>(StringComparer.Ordinal);
 
         public const int Budget = 85000;
@@ -58,19 +58,19 @@ namespace Calsato.Storehouse
             if (hashes == null || hashes.Count == 0) { why = "no physical_export_sha256"; return null; }
             // Every listed file must exist and match its hash; one mismatch disables the whole
             // display. A non-string hash never matches.
-            foreach (var kind in hashes)
+            foreach (var file in hashes)
             {
-                string kp = Path.Combine(dir, kind.Key);
-                if (!File.Exists(kp)) { why = kind.Key + " missing"; return null; }
-                if (!string.Equals(Sha(kp), kind.Value as string, StringComparison.OrdinalIgnoreCase))
-                { why = kind.Key + " is not the file it was made for"; return null; }
+                string kp = Path.Combine(dir, file.Key);
+                if (!File.Exists(kp)) { why = file.Key + " missing"; return null; }
+                if (!string.Equals(Sha(kp), file.Value as string, StringComparison.OrdinalIgnoreCase))
+                { why = file.Key + " is not the file it was made for"; return null; }
             }
-            object sch; object narrow;
+            object sch; object strict;
             var d = new PileDisplay { Schema = root.TryGetValue("schema", out sch) ? sch as string : null };
             // The schema is checked only after the hashes, and strict_native_protection must be
             // literally true.
             if (d.Schema != "storehouse.ossuary.display.v4" ||
-                !(root.TryGetValue("strict_native_protection", out narrow) && narrow is bool && (bool)narrow))
+                !(root.TryGetValue("strict_native_protection", out strict) && strict is bool && (bool)strict))
             { why = d.Schema + ": this build reads storehouse.ossuary.display.v4 with strict native protection"; return null; }
             var meshes = Json.Obj(root, "meshes");
             if (meshes != null)
@@ -91,9 +91,9 @@ namespace Calsato.Storehouse
                     if (native.TryGetValue("sha256", out shaOv) && shaOv is string shav &&
                         !string.Equals(Sha(abs), shav, StringComparison.OrdinalIgnoreCase))
                     { why = rel + " is not the mesh it lists"; return null; }
-                    var reader = Json.Parse(File.ReadAllText(abs)) as Dictionary<string, object>;
-                    if (reader == null) { why = rel + " unreadable"; return null; }
-                    var km = Build(reader, kind.Key);
+                    var meshDoc = Json.Parse(File.ReadAllText(abs)) as Dictionary<string, object>;
+                    if (meshDoc == null) { why = rel + " unreadable"; return null; }
+                    var km = Build(meshDoc, kind.Key);
                     // A kind with more than one material stays out of Meshes, so Faces draws it
                     // whole.
                     if (km != null) d.Meshes[kind.Key] = km;
@@ -101,9 +101,9 @@ namespace Calsato.Storehouse
                 }
             var regions = Json.Obj(root, "regions");
             if (regions != null)
-                foreach (var kind in regions)
+                foreach (var region in regions)
                 {
-                    var e = kind.Value as Dictionary<string, object>;
+                    var e = region.Value as Dictionary<string, object>;
                     if (e == null) continue;
                     var r = new Region
                     {
@@ -115,7 +115,7 @@ namespace Calsato.Storehouse
                     var ids = ((List<object>)e["copy_ids"]).OfType<string>().ToList();
                     // A repeated copy id keeps the index of its last occurrence.
                     for (int k = 0; k < ids.Count; k++) r.Index[ids[k]] = k;
-                    d.Regions[kind.Key] = r;
+                    d.Regions[region.Key] = r;
                 }
             object exv;
             if (root.TryGetValue("cull_exempt_copy_ids", out exv) && exv is List<object>)
@@ -211,7 +211,7 @@ namespace Calsato.Storehouse
                 if (s.Region == null || !Regions.TryGetValue(s.Region, out r) ||
                     !r.Index.TryGetValue(s.Copy, out idx) || Exempt.Contains(s.Copy))
                 { whole[i] = true; report.Whole++; report.Total += k.Faces; report.Mandatory += k.Faces; continue; }
-                int P = s.Prefix, keepN = 0, prim = 0;
+                int P = s.Prefix, prim = 0;
                 var keep = new List<int>();
                 for (int j = 0; j < r.Keep[idx].Length; j++)
                 {
@@ -273,7 +273,7 @@ namespace Calsato.Storehouse
         public Material GameMaterial(string prefab, KindMesh k, ItemVisual look)
         {
             // Null is cached as well, so a failed lookup is neither retried nor logged again.
-            if (games.TryGetValue(prefab, out Material m)) return m;
+            if (gameMaterials.TryGetValue(prefab, out Material m)) return m;
             // The Unity bool test skips null or destroyed materials.
             var all = look.Parts.SelectMany(p => p.Mats).Where(x => x).Distinct().ToList();
             // Renderer-instanced materials carry " (Instance)", which is removed before comparing
@@ -283,7 +283,7 @@ namespace Calsato.Storehouse
             // Scales a size so its largest axis is 1, e.g. (0.2, 0.4, 0.1) becomes (0.5, 1, 0.25);
             // the 1e-6 floor avoids dividing by zero.
             Vector3 Unit(Vector3 v) { float o = Mathf.Max(1e-6f, Mathf.Max(v.x, Mathf.Max(v.y, v.z))); return v / o; };
-            games[prefab] = m;
+            gameMaterials[prefab] = m;
             Plugin.Log.LogInfo("Ossuary display: " + prefab + " '" + k.Material + "' -> " +
                 (m ? "'" + m.name + "'" : "no game material, its own mesh") + "; " +
                 string.Format("native {0:F3} at {1} faces, the game's {2:F3} at {3} (longest 1).",

@@ -43,8 +43,8 @@ namespace Calsato.Storehouse
 
             if (meta != null)
             {
-                var layout = string.Join(", ", meta.Keys);
-                Plugin.Log.LogInfo("Hauler's Strongbox: model metadata keys: " + layout);
+                var keys = string.Join(", ", meta.Keys);
+                Plugin.Log.LogInfo("Hauler's Strongbox: model metadata keys: " + keys);
             }
 
             var openHost = container.m_open ? container.m_open.transform : null;
