@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Application = UnityEngine.Application;
 using Debug = UnityEngine.Debug;
-using Object = UnityEngine.Object;
 
 namespace Calsato.Storehouse {
 
