@@ -40,8 +40,7 @@ internal static class Anchors
             if (ao is not Dictionary<string, object> e) continue;
             // Every unit holds the same rotation table instance.
             var u = new StoreUnit { ItemRot = itemRot };
-            var pos = V(e, "position") ?? V(e, "position_unity") ?? Vector3.zero;
-            u.Pos = pos;
+            u.Pos = V(e, "position") ?? V(e, "position_unity") ?? Vector3.zero;
             u.Rot = E(e, "rotation") ?? E(e, "rotation_euler") ?? E(e, "rotation_euler_deg") ?? Quaternion.identity;
             u.Box = V(e, "box") ?? V(e, "box_size") ?? Vector3.one * 0.2f;
             // Demo and Item read the same two keys in opposite precedence.

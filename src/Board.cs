@@ -157,8 +157,8 @@ internal static class Board
         Recipe? one = rs?.FirstOrDefault(r => r && r.m_item && r.m_item.name == Prefab && r.name != Bulk);
         // If there is no ObjectDB or no plank recipe yet, there is nothing to retune.
         if (!one) return;
-        one.m_amount = 2;                                                  // the plank is the log, cut: two out of one
-        foreach (Piece.Requirement req in one.m_resources) if (req.m_resItem && req.m_resItem.name == "Wood") req.m_amount = 1;
+        one.m_amount = Boards;                                             // the plank is the log, cut: two out of one
+        foreach (Piece.Requirement req in one.m_resources) if (req.m_resItem && req.m_resItem.name == "Wood") req.m_amount = Wood;
 
         Recipe? many = rs!.FirstOrDefault(r => r && r.name == Bulk);
         // The copy carries over the single recipe's station and requirements. Naming it Bulk lets

@@ -81,10 +81,10 @@ internal static class Geometry
         }
         if (!box0)
         {
-            var obj = new GameObject("storehouse_collider");
-            obj.transform.SetParent(root, false);
-            obj.layer = layer >= 0 ? layer : LayerMask.NameToLayer("piece");
-            box0 = obj.AddComponent<BoxCollider>();
+            var child = new GameObject("storehouse_collider");
+            child.transform.SetParent(root, false);
+            child.layer = layer >= 0 ? layer : LayerMask.NameToLayer("piece");
+            box0 = child.AddComponent<BoxCollider>();
         }
         // The box is in root space, but center and size are in the collider's own space, so it is
         // converted first.

@@ -75,10 +75,10 @@ namespace Calsato.Storehouse
             var shader = Shaders.Select(Loaded).FirstOrDefault(sh => sh && sh.isSupported);
             if (!shader)
             {
-                var opaque = Loaded("Standard");
-                if (opaque != null && opaque.isSupported)
+                var standard = Loaded("Standard");
+                if (standard != null && standard.isSupported)
                 {
-                    var fade = new Material(opaque) { name = name, renderQueue = 3000 };
+                    var fade = new Material(standard) { name = name, renderQueue = 3000 };
                     // Mode 2 together with the blend, ZWrite and keyword settings below gives
                     // Standard's Fade mode; setting _Mode alone does not change how it draws.
                     fade.SetFloat("_Mode", 2f);
@@ -108,8 +108,7 @@ namespace Calsato.Storehouse
                 if (!told)
                 {
                     // Name every supported shader the build has.
-                    var all = Resources.FindObjectsOfTypeAll<Shader>();
-                    var names = all.Where(sh => sh && sh.isSupported).Select(sh => sh.name).Distinct()
+                    var names = Resources.FindObjectsOfTypeAll<Shader>().Where(sh => sh && sh.isSupported).Select(sh => sh.name).Distinct()
                         .OrderBy(n => n).ToList();
                     Plugin.Log.LogInfo($"{label}: shaders in this build ({names.Count}): {string.Join(", ", names)}");
                 }

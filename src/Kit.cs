@@ -39,7 +39,7 @@ namespace Calsato.Storehouse
             if (!pre) { Plugin.Log.LogWarning($"Kitbash: vanilla prefab '{prefab}' not found; that part is left out."); return null; }
 
             Transform pt = pre.transform;
-            var bits = pre.GetComponent<WearNTear>();
+            var wear = pre.GetComponent<WearNTear>();
             // Renderers listed in any LOD level past the first are stand-ins; they are left out.
             var listed = new HashSet<Renderer>();
             LODGroup lg = pre.GetComponentInChildren<LODGroup>(true);
@@ -48,30 +48,30 @@ namespace Calsato.Storehouse
                     foreach (Renderer r in lod.renderers)
                         if (r) listed.Add(r);
 
-            var s2 = new Source();
+            var source = new Source();
             bool first = true;
             foreach (MeshRenderer r in pre.GetComponentsInChildren<MeshRenderer>(true))
             {
                 if (listed.Contains(r)) continue;
                 if (!ActiveChain(r.transform, pt)) continue;      // under a disabled object
                 // When the worn state is the same object as the new one, nothing is excluded.
-                if (bits && bits.m_new != bits.m_worn && bits.m_worn && r.transform.IsChildOf(bits.m_worn.transform)) continue;
-                if (bits && bits.m_new != bits.m_broken && bits.m_broken && r.transform.IsChildOf(bits.m_broken.transform)) continue;
+                if (wear && wear.m_new != wear.m_worn && wear.m_worn && r.transform.IsChildOf(wear.m_worn.transform)) continue;
+                if (wear && wear.m_new != wear.m_broken && wear.m_broken && r.transform.IsChildOf(wear.m_broken.transform)) continue;
                 MeshFilter mf = r.GetComponent<MeshFilter>();
                 if (!mf || !mf.sharedMesh) continue;
                 // This maps renderer space to the prefab root's space, so where the prefab sits in
                 // the world does not matter.
                 Matrix4x4 m = pt.worldToLocalMatrix * r.transform.localToWorldMatrix;
-                s2.Parts.Add(new Part { Mesh = mf.sharedMesh, Mats = r.sharedMaterials,
+                source.Parts.Add(new Part { Mesh = mf.sharedMesh, Mats = r.sharedMaterials,
                     Pos = m.GetColumn(3), Rot = m.rotation, Scale = m.lossyScale, Layer = r.gameObject.layer,
                     Shadows = r.shadowCastingMode, Receive = r.receiveShadows });
                 Bounds mb = Geometry.Xform(m, mf.sharedMesh.bounds);
                 // Bounds cover all kept parts in root space.
-                if (first) { s2.Bounds = mb; first = false; } else s2.Bounds.Encapsulate(mb);
+                if (first) { source.Bounds = mb; first = false; } else source.Bounds.Encapsulate(mb);
             }
-            if (s2.Parts.Count == 0) { Plugin.Log.LogWarning($"Kitbash: '{prefab}' has no visible mesh; left out."); return null; }
-            Plugin.Log.LogInfo($"Kitbash: '{prefab}': {s2.Parts.Count} mesh(es), size {s2.Bounds.size:F2}, centre {s2.Bounds.center:F2}");
-            return sources[prefab] = s2;
+            if (source.Parts.Count == 0) { Plugin.Log.LogWarning($"Kitbash: '{prefab}' has no visible mesh; left out."); return null; }
+            Plugin.Log.LogInfo($"Kitbash: '{prefab}': {source.Parts.Count} mesh(es), size {source.Bounds.size:F2}, centre {source.Bounds.center:F2}");
+            return sources[prefab] = source;
         }
 
         /// <summary>True when nothing from <paramref name="t"/> up to <paramref name="root"/> is switched off.</summary>
@@ -140,10 +140,10 @@ namespace Calsato.Storehouse
             {
                 // Finds the target axis this source axis lies along after the rotation.
                 Vector3 r = rot * Axis(a);
-                int src = Longest(new Vector3(Mathf.Abs(r.x), Mathf.Abs(r.y), Mathf.Abs(r.z)));
+                int target = Longest(new Vector3(Mathf.Abs(r.x), Mathf.Abs(r.y), Mathf.Abs(r.z)));
                 // For example, a source 4 wide mapped onto a 0.96 target gives 0.24. An axis
                 // thinner than 0.001 keeps scale 1 to avoid dividing by it.
-                sc[a] = ext[a] > 0.001f ? size[src] / ext[a] : 1f;
+                sc[a] = ext[a] > 0.001f ? size[target] / ext[a] : 1f;
             }
 
             var wrap = new GameObject("kit_" + prefab).transform;

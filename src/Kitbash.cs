@@ -146,8 +146,8 @@ namespace Calsato.Storehouse
 
             if (stackable)
             {
-                var shard = go.GetComponent<WearNTear>();
-                if (shard != null) shard.m_supports = true;
+                var wear = go.GetComponent<WearNTear>();
+                if (wear != null) wear.m_supports = true;
             }
 
             // Material type and health are set whether or not the piece is stackable. A piece

@@ -39,8 +39,8 @@ namespace Calsato.Storehouse {
                 return null;
             }
             List<Plank> planks = new List<Plank>();
-            foreach (object o2 in list) {
-                Dictionary<string, object> d = o2 as Dictionary<string, object>;
+            foreach (object raw in list) {
+                Dictionary<string, object> d = raw as Dictionary<string, object>;
                 if (d == null) {
                     continue;
                 }
