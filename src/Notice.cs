@@ -23,11 +23,11 @@ namespace Calsato.Storehouse
                 text.rectTransform.position = game.rectTransform.position;
             }
             // Wrap at a third of the root canvas's width, or of the screen where there is none.
-            var design = text.canvas
+            var root = text.canvas
                 ? text.canvas.rootCanvas.transform as RectTransform : null;
             text.rectTransform.SetSizeWithCurrentAnchors(
                 RectTransform.Axis.Horizontal,
-                (design ? design.rect.width : Screen.width) / 3f);
+                (root ? root.rect.width : Screen.width) / 3f);
             text.text = Localization.instance.Localize(message);
             if (hud && hud.m_messageCenterText)
                 hud.m_messageCenterText.CrossFadeAlpha(0f, 0f, true);
